@@ -1,0 +1,32 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using PelvaDex.App.Components;
+using PelvaDex.App.Dialogs;
+using PelvaDex.App.ViewModels;
+using PelvaDex.Core.Fractal;
+using PelvaDex.Core.Language;
+
+namespace PelvaDex.App.Views;
+
+public partial class ProjectView : UserControl
+{
+     private static readonly FuncDataTemplate<object> NamedItemTemplate = new((item, _) => new TextBlock
+     {
+          [!TextBlock.TextProperty] = new Binding("Name")
+     });
+
+     private static readonly FuncDataTemplate<object> TextLineTemplate = new((item, _) => new TextBlock
+     {
+          [!TextBlock.TextProperty] = new Binding(),
+          TextWrapping = TextWrapping.Wrap,
+          Margin = new Thickness(0, 2, 0, 2),
+          FontSize = 13
+     });
+}

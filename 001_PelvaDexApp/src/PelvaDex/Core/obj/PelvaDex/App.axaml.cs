@@ -1,0 +1,110 @@
+#pragma warning disable 1591
+
+namespace PelvaDex.App
+{
+    using System;
+    using Avalonia;
+    using Avalonia.Controls;
+    using Avalonia.Controls.Primitives;
+    using Avalonia.Data;
+    using Avalonia.Input;
+    using Avalonia.Markup.Xaml;
+    using Avalonia.Markup.Xaml.MarkupExtensions;
+    using Avalonia.Markup.Xaml.Styling;
+    using Avalonia.Media;
+    using Avalonia.Media.Imaging;
+    using Avalonia.Media.Transformation;
+    using PelvaDex.App.Views;
+    using PelvaDex.Core.Settings;
+    using PelvaDex.App.ViewModels;
+    using PelvaDex.App.Theme;
+    using PelvaDex.App.Services;
+    using PelvaDex.Core.Projects;
+    using PelvaDex.Core.Diagnostics;
+    using Avalonia.Interactivity;
+    using PelvaDex.Core.Telemetry;
+    using System.Threading.Tasks;
+
+    /// <summary>
+    /// App's XAML view by avalonia.
+    /// </summary>
+    public class App : Avalonia.Application
+    {
+        /// <inheritdoc/>
+        public override void Initialize()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        /// <inheritdoc/>
+        public override void OnFrameworkInitializationCompleted()
+        {
+            if (base.ApplicationLifetime is
+            Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
+            {
+                MainWindow window = new();
+
+                DialogService dialogs = new(() => window);
+
+                MainWindowViewModel vm = new(
+                    new SettingsStore(),
+                    new ProjectService(),
+                    dialogs);
+
+                window.DataContext = vm;
+                AccentPalette.Apply(vm.Settings.AccentColor);
+                vm.Exit = () => desktop.Shutdown();
+
+                window.Closing += (_, e) =>
+                {
+                    // An ingest in flight catches cancellation and finishes what's already copied,
+                    // so a close request asks first instead of tearing the copy down mid-file.
+                    if (vm.CurrentPage is ProjectViewModel { IsBusy: true } busy)
+                    {
+                        e.Cancel = true;
+                        busy.CancelIngestCommand.Execute(null);
+                        return;
+                    }
+
+                    vm.CloseProject();
+                    Usage.EndSession();
+                    _ = Task.Run(vm.SendUsageAsync).Wait(TimeSpan.FromSeconds(3));
+                };
+
+                window.AddHandler(
+                    InputElement.KeyDownEvent,
+                    (_, _) => PelvaDex.Core.Telemetry.Usage.Active(),
+                    RoutingStrategies.Tunnel,
+                    true);
+                window.AddHandler(
+                    InputElement.PointerPressedEvent,
+                    (_, _) => PelvaDex.Core.Telemetry.Usage.Active(),
+                    RoutingStrategies.Tunnel,
+                    true);
+
+                Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (_, e) =>
+                {
+                    AppLog.Error("Unhandled error", e.Exception);
+                    vm.ShowError(e.Exception);
+                    e.Handled = true;
+                };
+
+                if (OperatingSystem.IsMacOS())
+                {
+                    Services.MacMenu.Attach(this, window, vm);
+                }
+
+                desktop.MainWindow = window;
+
+                window.Opened += async (_, _) =>
+                {
+                    await vm.RefreshLicenseAsync();
+                    await vm.SendUsageAsync();
+                    await vm.CheckForUpdatesQuietlyAsync();
+                };
+            }
+
+            base.OnFrameworkInitializationCompleted();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace PelvaDex.Core.Telemetry;
+
+/// <summary>The structural result of a burst's review.</summary>
+public enum GroupOutcome
+{
+    Kept,
+
+    Swapped,
+
+    Added,
+
+    NoPick,
+
+    PickedWithoutSuggestion,
+}
