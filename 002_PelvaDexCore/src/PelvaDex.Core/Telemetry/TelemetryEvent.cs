@@ -7,6 +7,8 @@ public enum GroupOutcome
 
     Swapped,
 
+    Extended,
+
     Added,
 
     NoPick,
