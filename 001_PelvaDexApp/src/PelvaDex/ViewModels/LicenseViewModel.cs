@@ -82,6 +82,7 @@ public partial class LicenseViewModel : ViewModelBase
     {
         IsOpeningManage = true;
         ResultText = null;
+        ResultOk = false;
         try
         {
             var problem = await _main.ManageSubscriptionAsync();

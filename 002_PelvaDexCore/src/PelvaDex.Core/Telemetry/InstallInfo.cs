@@ -1,4 +1,4 @@
 namespace PelvaDex.Core.Telemetry;
 
-public sealed record InstallInfo(string Id, string AppVersion, string Os, string OsVersion, string Arch,
-    int Cores, int MemoryGb, string Licence, string LicenceFingerprint);
+public sealed record InstallInfo(string InstallKey, string AppVersion, string OperatingSystem, string OsVersion, string Architecture,
+    int Cores, int MemoryGb, string? Licence, string? Machine);

@@ -240,7 +240,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// portal. Returns what to tell them instead when there's no portal to send
     /// them to (not a current subscriber, or the store is unreachable).
     /// </summary>
-    public async Task<string> ManageSubscriptionAsync()
+    public async Task<string?> ManageSubscriptionAsync()
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         var (url, message) = await License.ManageSubscriptionAsync(http, "https://drasanix.com/api/store/licence/manage");
