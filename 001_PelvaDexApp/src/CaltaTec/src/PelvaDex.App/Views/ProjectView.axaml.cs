@@ -7,22 +7,18 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using PelvaDex.App.Components;
-using PelvaDex.App.Dialogs;
 using PelvaDex.App.ViewModels;
-using PelvaDex.Core.Fractal;
-using PelvaDex.Core.Language;
 
 namespace PelvaDex.App.Views;
 
 public partial class ProjectView : UserControl
 {
-     private static readonly FuncDataTemplate<object> NamedItemTemplate = new((item, _) => new TextBlock
+     public static readonly FuncDataTemplate<object> NamedItemTemplate = new((item, _) => new TextBlock
      {
-          [!TextBlock.TextProperty] = new Binding("Name")
+          [!TextBlock.TextProperty] = new Binding("DisplayName")
      });
 
-     private static readonly FuncDataTemplate<object> TextLineTemplate = new((item, _) => new TextBlock
+     public static readonly FuncDataTemplate<object> TextLineTemplate = new((item, _) => new TextBlock
      {
           [!TextBlock.TextProperty] = new Binding(),
           TextWrapping = TextWrapping.Wrap,
