@@ -20,23 +20,37 @@ internal static class Fingerprint
         return print;
     }
 
-    /// <summary>How alike two fingerprints are, 0..1: their correlation, none below zero.</summary>
+    /// <summary>
+    /// How alike two fingerprints are, 0..1: the correlation of their layouts, each colour channel
+    /// measured from its own mean so a colour cast or a brighter frame doesn't count; none below zero.
+    /// </summary>
     public static double Similarity(byte[] a, byte[] b)
     {
         if (a.Length != b.Length || a.Length == 0)
             return 0;
-        double meanA = a.Average(x => (double)x), meanB = b.Average(x => (double)x);
-        double ab = 0, aa = 0, bb = 0;
-        for (var i = 0; i < a.Length; i++)
+        double ab = 0, aa = 0, bb = 0, flatGap = 0;
+        for (var c = 0; c < 3; c++)
         {
-            double da = a[i] - meanA, db = b[i] - meanB;
-            ab += da * db;
-            aa += da * da;
-            bb += db * db;
+            double meanA = 0, meanB = 0;
+            for (var i = c; i < a.Length; i += 3)
+            {
+                meanA += a[i];
+                meanB += b[i];
+            }
+            meanA /= a.Length / 3.0;
+            meanB /= b.Length / 3.0;
+            flatGap = Math.Max(flatGap, Math.Abs(meanA - meanB));
+            for (var i = c; i < a.Length; i += 3)
+            {
+                double da = a[i] - meanA, db = b[i] - meanB;
+                ab += da * db;
+                aa += da * da;
+                bb += db * db;
+            }
         }
         // Two flat, featureless frames are alike when their colours are.
-        if (aa < 1 || bb < 1)
-            return Math.Abs(meanA - meanB) < 8 ? 1 : 0;
+        if (aa < 64 || bb < 64)
+            return aa < 64 && bb < 64 && flatGap < 8 ? 1 : 0;
         return Math.Max(0, ab / Math.Sqrt(aa * bb));
     }
 }
