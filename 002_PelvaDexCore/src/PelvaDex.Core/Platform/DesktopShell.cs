@@ -60,7 +60,7 @@ public static class DesktopShell
         return info;
     }
 
-    private static bool Start(ProcessStartInfo info, string what)
+    internal static bool Start(ProcessStartInfo info, string what)
     {
         try { Process.Start(info)?.Dispose(); return true; }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException or IOException)
