@@ -51,10 +51,9 @@ public sealed class ApprovalService(Project project)
         if (copyCatalog && !File.Exists(templateCatalogPath))
             throw new ProjectException($"The template catalog \"{templateCatalogPath}\" wasn't found. Choose it again in Settings.");
 
-        var images = project.Database.GetCullImages();
-        int moved = MoveAll(images, i => i.Status == CullStatus.Reject, progress);
+        int moved = MoveAll(project.Database.GetCullImages(), i => i.Status == CullStatus.Reject, progress);
 
-        var sent = images
+        var sent = project.Database.GetCullImages()
             .Where(i => i.Status == CullStatus.Pick || includeSimilar && i.Status == CullStatus.Similar)
             .Select(i => new PickEntry(i.RelativePath, i.Status == CullStatus.Pick ? "pick" : "similar"))
             .ToList();
