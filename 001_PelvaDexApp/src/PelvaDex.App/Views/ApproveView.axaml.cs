@@ -1,8 +1,15 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using PelvaDex.App.Services;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace PelvaDex.App.Views;
 
+/// <summary>The approve step: the counts, the approval itself and what to do next
+/// in Lightroom Classic or ClearGrade.</summary>
 public partial class ApproveView : UserControl
 {
     public ApproveView()
