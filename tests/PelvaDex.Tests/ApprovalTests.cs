@@ -6,7 +6,9 @@ using Xunit;
 
 namespace PelvaDex.Tests;
 
-/// <summary>Approving a culled shoot, undoing it, the groups-with-no-pick rule and the Lightroom plug-in.</summary>
+/// <summary>Approving a culled shoot, undoing it, the groups-with-no-pick rule and the Lightroom plug-in.
+/// Approval learns and records usage, so these run apart from the tests that turn those on.</summary>
+[Collection("Global state")]
 public sealed class ApprovalTests : IDisposable
 {
     private readonly string _temp = Path.Combine(Path.GetTempPath(), "pelvadex-approval-" + Guid.NewGuid().ToString("N"));
