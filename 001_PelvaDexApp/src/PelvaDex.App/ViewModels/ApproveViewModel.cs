@@ -134,6 +134,7 @@ public partial class ApproveViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanApprove))]
     private Task Approve()
     {
+        if (NeedsActivation) return Task.CompletedTask; // the Activate banner stands instead
         SuccessMessage = ErrorMessage = null;
         if (_unpicked.Count > 0)
         {
