@@ -160,7 +160,7 @@ public partial class ApproveViewModel : ViewModelBase
     private void ReviewUnpicked()
     {
         ShowUnpickedWarning = false;
-        ShowInCull(_unpicked.FirstOrDefault()?.Id);
+        ShowInCull(picksOnly: false, _unpicked.FirstOrDefault()?.Id);
     }
 
     [RelayCommand]
@@ -171,13 +171,15 @@ public partial class ApproveViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void ReviewPicks() =>
-        ShowInCull(_project.Database.GetCullImages().FirstOrDefault(i => i.Status == CullStatus.Pick)?.Id);
+    private void ReviewPicks() => ShowInCull(picksOnly: true, null);
 
-    private void ShowInCull(long? id)
+    /// <summary>Opens Cull with only the picks shown, or with everything and on the given photo.</summary>
+    private void ShowInCull(bool picksOnly, long? id)
     {
         _main.ShowCull();
-        if (_main.CurrentPage is CullViewModel cull && cull.Items.FirstOrDefault(i => i.Id == id) is { } item)
+        if (_main.CurrentPage is not CullViewModel cull) return;
+        cull.ShowPicks = picksOnly;
+        if (cull.Items.FirstOrDefault(i => i.Id == id) is { } item)
             cull.SelectCommand.Execute(item);
     }
 
