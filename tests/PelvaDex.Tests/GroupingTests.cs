@@ -1,9 +1,9 @@
-using Xunit;
 using PelvaDex.Core.Culling;
 using PelvaDex.Core.Grouping;
 using PelvaDex.Core.Imaging;
 using PelvaDex.Core.Ingest;
 using PelvaDex.Core.Projects;
+using Xunit;
 
 namespace PelvaDex.Tests;
 

@@ -1,10 +1,10 @@
-using Xunit;
 using System.Security.Cryptography;
 using System.Text;
 using PelvaDex.Core.Ingest;
 using PelvaDex.Core.Projects;
 using PelvaDex.Core.Settings;
 using SkiaSharp;
+using Xunit;
 
 namespace PelvaDex.Tests;
 

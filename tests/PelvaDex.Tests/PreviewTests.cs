@@ -1,6 +1,6 @@
-using Xunit;
 using PelvaDex.Core.Ingest;
 using PelvaDex.Core.Projects;
+using Xunit;
 
 namespace PelvaDex.Tests;
 

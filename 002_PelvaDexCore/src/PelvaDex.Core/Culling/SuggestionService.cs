@@ -8,9 +8,9 @@ namespace PelvaDex.Core.Culling;
 /// <summary>
 /// The auto cull. In each group the photos are ranked by <see cref="Suggester.Features"/> under the
 /// project type's weights, and the best is suggested with its reason in plain words. Then every photo
-/// whose colour the person has not set is coloured: a photo that is clearly worse (its faces out of
-/// focus, eyes closed, or with no face to judge a frame that nothing in is sharp) is a reject; of the
-/// rest, the group's best is a pick and the others are similar.
+/// whose colour the person has not set is coloured: the group's best is a pick, so every moment keeps
+/// one; of the others, one that is clearly worse (its faces out of focus, eyes closed, or with no face
+/// to judge a frame that nothing in is sharp) is a reject, and the rest are similar.
 /// </summary>
 public sealed class SuggestionService(Project project)
 {
@@ -39,7 +39,7 @@ public sealed class SuggestionService(Project project)
                 db.SetSuggestion(m.Id, suggested, suggested ? Reason(m, maxFocus, members.Count, people, t) : null, score);
                 if (keepOwnColours && m.Confirmed)
                     continue;
-                var colour = ClearlyWorse(m, features, t) ? CullStatus.Reject : suggested ? CullStatus.Pick : CullStatus.Similar;
+                var colour = suggested ? CullStatus.Pick : ClearlyWorse(m, features, t) ? CullStatus.Reject : CullStatus.Similar;
                 if (colour != m.Status || m.Confirmed)
                     db.SetStatus(m.Id, colour, confirmed: false);
             }

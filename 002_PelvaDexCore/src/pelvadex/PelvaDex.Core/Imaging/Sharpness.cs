@@ -9,7 +9,7 @@ namespace PelvaDex.Core.Imaging;
 internal static class Sharpness
 {
     /// <summary>The variance at which a region scores one half.</summary>
-    private const double HalfAt = 150;
+    private const double HalfAt = 100;
 
     /// <summary>The preview's brightness, one byte a pixel, for measuring.</summary>
     public static SKBitmap Gray(SKBitmap preview) => preview.Copy(SKColorType.Gray8)
