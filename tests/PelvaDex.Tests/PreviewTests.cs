@@ -43,4 +43,26 @@ public class PreviewTests
         service.RunAsync(new ImmediateProgress<PreviewProgress>(phases.Add), CancellationToken.None).Wait();
         Assert.Equal([new PreviewProgress(PreviewPhase.Done, 0, 0, false)], phases);
     }
+
+    [Fact]
+    public void A_RAF_preview_comes_from_its_header_and_a_CR3_preview_is_the_largest_JPEG_in_the_file()
+    {
+        using var temp = new MadePhotos.TempProject();
+        var jpeg = MadePhotos.Jpeg(320, 240, 3, new DateTime(2026, 6, 20, 15, 0, 0));
+        var raf = new byte[100 + jpeg.Length];
+        "FUJIFILMCCD-RAW "u8.CopyTo(raf);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(raf.AsSpan(84), 100);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(raf.AsSpan(88), (uint)jpeg.Length);
+        jpeg.CopyTo(raf, 100);
+        byte[] cr3 = [0, 0, 0, 24, .. "ftypcrx "u8, .. new byte[12], .. MadePhotos.Jpeg(160, 120, 4), .. MadePhotos.Jpeg(480, 320, 5), .. new byte[64]];
+        var sources = new[] { temp.Source("DSCF0001.RAF", raf), temp.Source("IMG_0001.CR3", cr3) };
+        new IngestService(temp.Project).CopyAsync(sources, new ImmediateProgress<IngestProgress>(_ => { }), CancellationToken.None).Wait();
+
+        new PreviewService(temp.Project).RunAsync(new ImmediateProgress<PreviewProgress>(_ => { }), CancellationToken.None).Wait();
+
+        var images = temp.Project.Database.GetCullImages().ToDictionary(i => i.FileName);
+        Assert.Equal((PreviewState.Ready, 320, 240), (images["DSCF0001.RAF"].PreviewState, images["DSCF0001.RAF"].Width, images["DSCF0001.RAF"].Height));
+        Assert.Equal(new DateTime(2026, 6, 20, 15, 0, 0), images["DSCF0001.RAF"].CaptureTime);
+        Assert.Equal((PreviewState.Ready, 480, 320), (images["IMG_0001.CR3"].PreviewState, images["IMG_0001.CR3"].Width, images["IMG_0001.CR3"].Height));
+    }
 }
