@@ -140,13 +140,14 @@ public partial class CullItemViewModel : ViewModelBase
     public string SizeText => Image.Width is { } width && Image.Height is { } height ? $"{width} × {height}" : "";
 
     public FaceBand? FaceBand => FaceSummary.Band;
+    public bool HasFaceBadge => FaceSummary.Band is not null || FaceSummary.EyesClosed;
     public bool EyesClosed => FaceSummary.EyesClosed;
 
     public string FaceBadgeText => FaceSummary.Band switch
     {
         FaceBand.Sharp => "Faces sharp",
-        FaceBand.Mixed => "Faces mostly sharp",
-        FaceBand.Blurred => "Faces out of focus",
+        FaceBand.Maybe => "Faces mostly sharp",
+        FaceBand.Bad => "Faces out of focus",
         _ => ""
     } + (FaceSummary.EyesClosed ? " · eyes closed" : "");
 

@@ -21,10 +21,10 @@ public partial class CullView : UserControl
     {
         var chip = new ToggleButton();
         chip.Classes.Add("chosen");
-        chip.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+        chip.Bind(ToggleButton.IsCheckedProperty, new Binding("IsTicked"));
         chip.Focusable = false;
         chip.Padding = new Thickness(0);
-        chip.Bind(ToolTip.TipProperty, new Binding("Photo.FileName"));
+        chip.Bind(ToolTip.TipProperty, new Binding("Item.FileName"));
 
         var content = new StackPanel();
         chip.Content = content;
@@ -43,7 +43,7 @@ public partial class CullView : UserControl
 
         var image = new Image();
         picture.Child = image;
-        image.Bind(Image.SourceProperty, new Binding("Photo.Thumbnail"));
+        image.Bind(Image.SourceProperty, new Binding("Item.Thumbnail"));
         image.Stretch = Stretch.UniformToFill;
 
         var statusStripe = new Border();
@@ -51,14 +51,14 @@ public partial class CullView : UserControl
         statusStripe.Height = 3;
         statusStripe.VerticalAlignment = VerticalAlignment.Bottom;
         statusStripe.CornerRadius = new CornerRadius(0, 0, 5, 5);
-        statusStripe.Bind(Border.BackgroundProperty, new Binding("Photo.Status")
+        statusStripe.Bind(Border.BackgroundProperty, new Binding("Item.Status")
         {
             Converter = Converters.StatusBrush
         });
 
         var badge = new ContentControl();
         frame.Children.Add(badge);
-        badge.Bind(ContentControl.ContentProperty, new Binding("Photo"));
+        badge.Bind(ContentControl.ContentProperty, new Binding("Item"));
         badge.ContentTemplate = this.FindResource("StatusBadge") as IDataTemplate;
         badge.Width = 16;
         badge.Height = 16;
@@ -68,7 +68,7 @@ public partial class CullView : UserControl
 
         var selectionMark = new Border();
         frame.Children.Add(selectionMark);
-        selectionMark.Bind(Visual.IsVisibleProperty, new Binding("IsSelected"));
+        selectionMark.Bind(Visual.IsVisibleProperty, new Binding("IsTicked"));
         selectionMark.Background = this.FindResource("CcSelection") as IBrush;
         selectionMark.CornerRadius = new CornerRadius(999);
         selectionMark.Width = 18;
@@ -89,7 +89,7 @@ public partial class CullView : UserControl
         content.Children.Add(caption);
         caption.Classes.Add("caption");
         caption.FontSize = 10.5;
-        caption.Bind(TextBlock.TextProperty, new Binding("Label"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Where"));
         caption.HorizontalAlignment = HorizontalAlignment.Center;
 
         return chip;

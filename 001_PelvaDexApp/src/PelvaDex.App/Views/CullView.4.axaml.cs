@@ -65,7 +65,7 @@ namespace PelvaDex.App.Views
             grid.Children.Add(thumbFrame);
 
             var thumb = new Image();
-            thumb.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+            thumb.Bind(Image.SourceProperty, new Binding("Crop"));
             thumb.Stretch = Stretch.UniformToFill;
             thumbFrame.Child = thumb;
 
@@ -94,7 +94,7 @@ namespace PelvaDex.App.Views
             header.Children.Add(bandDot);
 
             var name = new TextBlock();
-            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(TextBlock.TextProperty, new Binding("BandText"));
             name.FontWeight = FontWeight.Medium;
             name.FontSize = 13;
             header.Children.Add(name);
@@ -133,12 +133,12 @@ namespace PelvaDex.App.Views
                 return icon;
             }
 
-            badgeContent.Children.Add(RoleIcon("IconBride", "IsBride"));
-            badgeContent.Children.Add(RoleIcon("IconGroom", "IsGroom"));
-            badgeContent.Children.Add(RoleIcon("IconStar", "IsStarred"));
+            badgeContent.Children.Add(RoleIcon("IconBride", "ShowVeil"));
+            badgeContent.Children.Add(RoleIcon("IconGroom", "ShowBowTie"));
+            badgeContent.Children.Add(RoleIcon("IconStar", "ShowStar"));
 
             var roleText = new TextBlock();
-            roleText.Bind(TextBlock.TextProperty, new Binding("RoleText"));
+            roleText.Bind(TextBlock.TextProperty, new Binding("Role"));
             roleText.FontSize = 11;
             roleText.FontWeight = FontWeight.SemiBold;
             roleText.Foreground = BadgeInk;

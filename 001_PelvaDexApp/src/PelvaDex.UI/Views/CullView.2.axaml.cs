@@ -21,7 +21,7 @@ namespace PelvaDex.App.Views
                 Classes = { "person" },
                 Padding = new Thickness(8d, 8d, 8d, 8d),
                 Focusable = false,
-                [!Button.CommandProperty] = new Binding("DataContext.Toggle")
+                [!Button.CommandProperty] = new Binding("DataContext.TogglePersonCommand")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {
@@ -48,13 +48,13 @@ namespace PelvaDex.App.Views
                                     Background = FindTileResource("CcBg") as IBrush,
                                     Child = new Image()
                                     {
-                                        [!Image.SourceProperty] = new Binding("Bitmap"),
+                                        [!Image.SourceProperty] = new Binding("Crop"),
                                         Stretch = Stretch.UniformToFill
                                     }
                                 },
                                 new Border()
                                 {
-                                    [!Visual.IsVisibleProperty] = new Binding("Chosen"),
+                                    [!Visual.IsVisibleProperty] = new Binding("IsChosen"),
                                     Background = FindTileResource("CcSelection") as IBrush,
                                     CornerRadius = new CornerRadius(999d, 999d, 999d, 999d),
                                     Padding = new Thickness(10d, 3d, 10d, 3d),
@@ -63,7 +63,7 @@ namespace PelvaDex.App.Views
                                     Margin = new Thickness(0d, 0d, 0d, -4d),
                                     Child = new TextBlock()
                                     {
-                                        [!TextBlock.TextProperty] = new Binding("Glyph"),
+                                        [!TextBlock.TextProperty] = new Binding("Role"),
                                         FontSize = 12.5d,
                                         FontWeight = FontWeight.SemiBold,
                                         Foreground = new ImmutableSolidColorBrush(0xFF0E1014u)
@@ -74,13 +74,13 @@ namespace PelvaDex.App.Views
                         new TextBlock()
                         {
                             Classes = { "caption" },
-                            [!TextBlock.TextProperty] = new Binding("Label"),
+                            [!TextBlock.TextProperty] = new Binding("PhotosText"),
                             HorizontalAlignment = HorizontalAlignment.Center
                         }
                     }
                 }
             };
-            tile.BindClass("chosen", new Binding("Chosen"), null!);
+            tile.BindClass("chosen", new Binding("IsChosen"), null!);
             return tile;
         }
 

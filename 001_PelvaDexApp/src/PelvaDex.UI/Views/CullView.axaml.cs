@@ -11,12 +11,10 @@ namespace PelvaDex.App.Views;
 
 public partial class CullView : UserControl
 {
-    private readonly CullViewModel _vm;
-
     private MenuItem CreateFaceRoleMenuItem(FaceViewModel face, string role, int rank)
     {
         var item = new MenuItem { Header = $"This is the {role.ToLowerInvariant()}" };
-        item.Click += (_, _) => _vm.SetFaceRole(face, rank);
+        item.Click += (_, _) => _vm?.SetFaceRole(face, rank);
         return item;
     }
 
@@ -44,7 +42,7 @@ public partial class CullView : UserControl
         return menuItem;
     }
 
-    private void SendEscape() => _vm.HandleKey(Key.Escape, KeyModifiers.None);
+    private void SendEscape() => _vm?.HandleKey(Key.Escape, KeyModifiers.None);
 
     private void RestoreFocus(object? sender, RoutedEventArgs e) => Focus();
 }

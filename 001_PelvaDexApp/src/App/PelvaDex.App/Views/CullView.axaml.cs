@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -22,6 +23,12 @@ public partial class CullView : UserControl
     public CullView()
     {
         InitializeComponent();
+        FaceOverlays.ItemTemplate = new FuncDataTemplate<FaceViewModel>((_, _) => BuildFaceOverlay());
+        FacesList.ItemTemplate = new FuncDataTemplate<FaceViewModel>((_, _) => BuildFaceRow());
+        PeopleList.ItemsPanel = new FuncTemplate<Panel?>(BuildPeoplePanel);
+        PeopleList.ItemTemplate = new FuncDataTemplate<PersonChoice>((_, _) => BuildPersonTile());
+        ChosenList.ItemsPanel = new FuncTemplate<Panel?>(BuildThumbnailPanel);
+        ChosenList.ItemTemplate = new FuncDataTemplate<ChosenPhoto>((_, _) => BuildThumbnailChip());
         // Keyboard on the UserControl (not a global Window hook) so dialogs
         // naturally take it. Keys arrive when focus is inside the culling area,
         // which OnLoaded ensures.

@@ -22,15 +22,15 @@ public partial class CullView : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top,
         };
-        root.Bind(Layoutable.MarginProperty, new Binding("BoxMargin"));
-        root.Bind(Layoutable.WidthProperty, new Binding("BoxWidth"));
-        root.Bind(Layoutable.HeightProperty, new Binding("BoxHeight"));
+        root.Bind(Layoutable.MarginProperty, new Binding("RingMargin"));
+        root.Bind(Layoutable.WidthProperty, new Binding("RingWidth"));
+        root.Bind(Layoutable.HeightProperty, new Binding("RingHeight"));
 
         var ring = new Rectangle { StrokeThickness = 4 };
         ring.Classes.Add("ring");
         ring.BindClass("ignored", new Binding("IsIgnored"), null);
-        ring.Bind(Rectangle.RadiusXProperty, new Binding("CornerRadius"));
-        ring.Bind(Rectangle.RadiusYProperty, new Binding("CornerRadius"));
+        ring.Bind(Rectangle.RadiusXProperty, new Binding("RingRadius"));
+        ring.Bind(Rectangle.RadiusYProperty, new Binding("RingRadius"));
         ring.Bind(Shape.StrokeProperty, new Binding("Band") { Converter = Converters.BandBrush });
         root.Children.Add(ring);
 
@@ -47,7 +47,7 @@ public partial class CullView : UserControl
             "CcReject",
             VerticalAlignment.Top,
             new Thickness(-200, -46, -200, 0),
-            "ShowEyesClosed",
+            "EyesClosed",
             CreateBadgeIcon("IconEyeClosed", 2.4, "CcReject"),
             eyesClosedText));
 
@@ -57,17 +57,17 @@ public partial class CullView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        roleText.Bind(TextBlock.TextProperty, new Binding("RoleLabel"));
+        roleText.Bind(TextBlock.TextProperty, new Binding("Role"));
         roleText.SetValue(TextBlock.ForegroundProperty, Resource("CcSelection"));
 
         root.Children.Add(CreateBadge(
             "CcSelection",
             VerticalAlignment.Bottom,
             new Thickness(-200, 0, -200, -46),
-            "ShowRole",
-            CreateBadgeIcon("IconBride", 2.2, "CcSelection", "IsBride"),
-            CreateBadgeIcon("IconGroom", 2.2, "CcSelection", "IsGroom"),
-            CreateBadgeIcon("IconStar", 2.2, "CcSelection", "IsStar"),
+            "HasRole",
+            CreateBadgeIcon("IconBride", 2.2, "CcSelection", "ShowVeil"),
+            CreateBadgeIcon("IconGroom", 2.2, "CcSelection", "ShowBowTie"),
+            CreateBadgeIcon("IconStar", 2.2, "CcSelection", "ShowStar"),
             roleText));
 
         return root;
