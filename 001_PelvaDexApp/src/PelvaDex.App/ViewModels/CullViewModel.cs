@@ -538,22 +538,18 @@ public partial class CullViewModel : ViewModelBase
         else ZoomImage = full;
     }
 
-    /// <summary>The original at full size when it is a JPEG; a raw's own large preview otherwise.</summary>
+    /// <summary>The photo's own JPEG at full size: the file itself, or the largest one a raw carries.</summary>
     private Task<Bitmap?> LoadFullAsync(CullItemViewModel item) => Task.Run(() =>
     {
         try
         {
             var path = Path.Combine(_project.Paths.Root, item.Image.RelativePath);
-            var bytes = File.ReadAllBytes(path);
-            using var stream = new MemoryStream(bytes);
-            if (!JpegInfo.IsViewable(stream, 0)) return null;
-            var orientation = JpegInfo.ReadMetadata(stream, 0)?.Orientation ?? 1;
-            using var decoded = PreviewRenderer.DecodeFull(bytes, orientation);
+            using var decoded = PreviewRenderer.DecodeFull(EmbeddedJpeg.Read(path), EmbeddedJpeg.ReadMetadata(path).Orientation);
             return ImageLoader.FromSkia(decoded);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
         {
-            return null;
+            return (Bitmap?)null;
         }
     });
 
