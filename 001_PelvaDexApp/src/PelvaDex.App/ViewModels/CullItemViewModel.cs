@@ -145,9 +145,9 @@ public partial class CullItemViewModel : ViewModelBase
 
     public string FaceBadgeText => FaceSummary.Band switch
     {
-        FaceBand.Sharp => "Faces sharp",
-        FaceBand.Maybe => "Faces mostly sharp",
-        FaceBand.Bad => "Faces out of focus",
+        Core.Faces.FaceBand.Sharp => "Faces sharp",
+        Core.Faces.FaceBand.Maybe => "Faces mostly sharp",
+        Core.Faces.FaceBand.Bad => "Faces out of focus",
         _ => ""
     } + (FaceSummary.EyesClosed ? " · eyes closed" : "");
 

@@ -61,12 +61,14 @@ public partial class CullViewModel : ViewModelBase
         (FirstRole, SecondRole) = People.Roles(_project.Info.ProjectTypeName);
         _people = People.Load(_project.Database);
         Grouping = new GroupingSettingsViewModel(_project, Reload);
-        Load();
 
+        // Where the project was left, read before loading picks a first photo.
         var db = _project.Database;
-        if (Enum.TryParse<CullMode>(db.GetState(StateMode), out var mode)) Mode = mode;
-        if (mode is CullMode.Groups or CullMode.Grid) _thumbMode = mode;
         var lastId = long.TryParse(db.GetState(StatePhoto), out var id) ? id : (long?)null;
+        var lastMode = db.GetState(StateMode);
+        Load();
+        if (Enum.TryParse<CullMode>(lastMode, out var mode)) Mode = mode;
+        if (mode is CullMode.Groups or CullMode.Grid) _thumbMode = mode;
         Current = Items.FirstOrDefault(i => i.Id == lastId) ?? Items.FirstOrDefault();
 
         _page.PreviewReady += OnPreviewReady;
@@ -137,9 +139,8 @@ public partial class CullViewModel : ViewModelBase
             item.SetFaces(_faces.GetValueOrDefault(image.Id) ?? [], _project.Info.Thresholds);
             _all.Add(item);
         }
-        var current = Current;
         RebuildGroups();
-        ApplyFilters(current);
+        ApplyFilters();
     }
 
     private void RebuildGroups()
@@ -277,7 +278,7 @@ public partial class CullViewModel : ViewModelBase
         if (e.PropertyName is nameof(ShowPicks) or nameof(ShowSimilar) or nameof(ShowRejects)
             or nameof(ShowUnviewed) or nameof(ShowSharp))
         {
-            ApplyFilters(Current);
+            ApplyFilters();
         }
     }
 
@@ -290,9 +291,9 @@ public partial class CullViewModel : ViewModelBase
             && (!ShowSharp || item.IsSharp);
     }
 
-    private void ApplyFilters(CullItemViewModel? keep = null)
+    private void ApplyFilters()
     {
-        var shown = _all.Where(i => i == keep || Passes(i)).ToList();
+        var shown = _all.Where(Passes).ToList();
         Items.Clear();
         foreach (var item in shown) Items.Add(item);
         RefreshLists();

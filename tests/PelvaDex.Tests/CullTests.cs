@@ -1,0 +1,222 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using PelvaDex.App.Services;
+using PelvaDex.App.ViewModels;
+using PelvaDex.Core.Licensing;
+using PelvaDex.Core.Projects;
+using PelvaDex.Core.Settings;
+
+namespace PelvaDex.Tests;
+
+/// <summary>Culling: the colours the keys give a group, undo and redo, filters, the auto cull again and where the project reopens.</summary>
+public sealed class CullTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("pelvadex-cull-").FullName;
+    private MainWindowViewModel? _main;
+
+    public CullTests()
+    {
+        Core.Telemetry.Usage.UseFolder(Path.Combine(_dir, "usage"));
+        Core.Culling.Learning.UseFile(Path.Combine(_dir, "learning.json"));
+        MainWindowViewModel.AutoTours = false;
+    }
+
+    public void Dispose()
+    {
+        _main?.CloseProject();
+        AppPlatform.IsMac = OperatingSystem.IsMacOS();
+        try { Directory.Delete(_dir, true); } catch (IOException) { }
+    }
+
+    /// <summary>A real project in the temp folder with photos a, b, c (group 0) and d, e (group 1), opened on the Cull page.</summary>
+    private async Task<(CullViewModel Cull, ProjectDatabase Db, Dictionary<string, long> Id)> OpenAsync(
+        bool advanceAfterMark = false, Action<ProjectDatabase, Dictionary<string, long>>? setUp = null)
+    {
+        var store = new SettingsStore(Path.Combine(_dir, "settings.json"));
+        store.Save(new AppSettings { AcceptedAgreementVersion = "2026-12-01", ShareUsage = false, AdvanceAfterMark = advanceAfterMark });
+        _main = new MainWindowViewModel(store, new ProjectService(), new DialogService(() => null),
+            new LicenseManager(Path.Combine(_dir, "license.json")));
+        var project = new ProjectService().Create(Path.Combine(_dir, "Shoot"), "Shoot", ProjectType.Defaults[1], new DateOnly(2026, 12, 1));
+        var db = project.Database;
+        var id = "abcde".ToDictionary(c => c.ToString(), c => db.AddImage(new ImageRecord($"Images/{c}.jpg", 10, DateTime.UtcNow, c.ToString())));
+
+        _main.ShowProject(project);
+        await _main.OpenProjectPage!.PreviewsCompletion;
+        Dispatcher.UIThread.RunJobs();
+
+        // The previews pass has grouped and coloured what it could; set the shoot up as the test needs it.
+        db.SetGroups(new Dictionary<long, int> { [id["a"]] = 0, [id["b"]] = 0, [id["c"]] = 0, [id["d"]] = 1, [id["e"]] = 1 });
+        foreach (var photo in id.Values) db.SetStatus(photo, CullStatus.None, confirmed: false);
+        setUp?.Invoke(db, id);
+        _main.ShowCull();
+        return ((CullViewModel)_main.CurrentPage, db, id);
+    }
+
+    private static (CullStatus, bool) Saved(ProjectDatabase db, long id) => db.GetCullImage(id) is { } i ? (i.Status, i.Confirmed) : default;
+
+    private static void Go(CullViewModel cull, long id) => cull.SelectCommand.Execute(cull.Items.Single(i => i.Id == id));
+
+    [AvaloniaFact]
+    public async Task PickAddPickSwapRejectAndClearColourTheGroupAndAreSavedAsTheOwn()
+    {
+        var (cull, db, id) = await OpenAsync(setUp: (db, id) => db.SetStatus(id["a"], CullStatus.Pick, confirmed: false));
+
+        Go(cull, id["b"]);
+        Assert.True(cull.HandleKey(Key.P, KeyModifiers.None));
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["b"]));
+        Assert.Equal((CullStatus.Similar, true), Saved(db, id["a"])); // one pick per group
+
+        Go(cull, id["c"]);
+        cull.HandleKey(Key.A, KeyModifiers.None);
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["c"]));
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["b"]));
+
+        Go(cull, id["a"]);
+        cull.HandleKey(Key.S, KeyModifiers.None);
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["a"]));
+        Assert.Equal((CullStatus.Similar, true), Saved(db, id["b"])); // the pick took a's colour
+
+        Go(cull, id["d"]);
+        cull.HandleKey(Key.S, KeyModifiers.None); // no pick in the group yet: swap picks
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["d"]));
+
+        cull.HandleKey(Key.X, KeyModifiers.None);
+        Assert.Equal((CullStatus.Reject, true), Saved(db, id["d"]));
+        cull.HandleKey(Key.B, KeyModifiers.None);
+        Assert.Equal((CullStatus.Similar, true), Saved(db, id["d"]));
+        cull.HandleKey(Key.U, KeyModifiers.None);
+        Assert.Equal((CullStatus.None, true), Saved(db, id["d"]));
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["c"])); // other group untouched
+    }
+
+    [AvaloniaFact]
+    public async Task UndoAndRedoPutTheColoursBackAndReturnToThePhoto()
+    {
+        var (cull, db, id) = await OpenAsync(setUp: (db, id) => db.SetStatus(id["a"], CullStatus.Pick, confirmed: false));
+
+        Go(cull, id["b"]);
+        cull.HandleKey(Key.P, KeyModifiers.None);
+        Go(cull, id["e"]);
+
+        Assert.True(cull.HandleKey(Key.Z, KeyModifiers.Control));
+        Assert.Equal((CullStatus.Pick, false), Saved(db, id["a"]));
+        Assert.Equal((CullStatus.None, false), Saved(db, id["b"]));
+        Assert.Equal(id["b"], cull.Current!.Id);
+        Assert.False(cull.UndoCommand.CanExecute(null));
+
+        Go(cull, id["e"]);
+        Assert.True(cull.HandleKey(Key.Y, KeyModifiers.Control));
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["b"]));
+        Assert.Equal((CullStatus.Similar, true), Saved(db, id["a"]));
+        Assert.Equal(id["b"], cull.Current!.Id);
+
+        // On a Mac: ⌘Z undoes and ⇧⌘Z redoes; Ctrl+Z is not a command there.
+        AppPlatform.IsMac = true;
+        Assert.False(cull.HandleKey(Key.Z, KeyModifiers.Control));
+        cull.HandleKey(Key.Z, KeyModifiers.Meta);
+        Assert.Equal((CullStatus.None, false), Saved(db, id["b"]));
+        cull.HandleKey(Key.Z, KeyModifiers.Meta | KeyModifiers.Shift);
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["b"]));
+
+        // A new colour after an undo drops what could be redone.
+        cull.HandleKey(Key.Z, KeyModifiers.Meta);
+        cull.HandleKey(Key.X, KeyModifiers.None);
+        Assert.False(cull.RedoCommand.CanExecute(null));
+    }
+
+    [AvaloniaFact]
+    public async Task FiltersCombineColoursAndNarrowByNotYetViewedAndSharp()
+    {
+        var (cull, db, id) = await OpenAsync(setUp: (db, id) =>
+        {
+            db.SetStatus(id["a"], CullStatus.Pick, confirmed: true);
+            db.SetStatus(id["b"], CullStatus.Similar, confirmed: false);
+            db.SetStatus(id["c"], CullStatus.Reject, confirmed: true);
+            db.SetStatus(id["d"], CullStatus.Pick, confirmed: false);
+            db.SetFocus(id["a"], 0.9);
+            db.SetFocus(id["d"], 0.1);
+        });
+        string Shown() => string.Concat(cull.Items.Select(i => i.FileName[0]));
+
+        cull.ShowPicks = true;
+        Assert.Equal("ad", Shown());
+        cull.ShowSimilar = true;
+        Assert.Equal("abd", Shown());
+        cull.ShowSharp = true;
+        Assert.Equal("a", Shown());
+        Assert.Equal(["Group 1"], cull.Groups.Select(g => g.Header));
+        cull.ShowSharp = false;
+
+        // Opening on a shows it; the rest are not yet viewed.
+        cull.ShowUnviewed = true;
+        Assert.Equal("bd", Shown());
+        cull.ShowPicks = cull.ShowSimilar = cull.ShowUnviewed = false;
+        Assert.Equal("abcde", Shown());
+    }
+
+    [AvaloniaFact]
+    public async Task AutoCullAgainKeepsTheOwnColoursOrStartsOverAndIsUndoable()
+    {
+        var (cull, db, id) = await OpenAsync(setUp: (db, id) =>
+        {
+            db.SetFocus(id["a"], 0.9);
+            db.SetFocus(id["b"], 0.7);
+            db.SetFocus(id["c"], 0.05);
+            db.SetStatus(id["b"], CullStatus.Pick, confirmed: true);
+        });
+
+        await cull.AutoCullCommand.ExecuteAsync(true);
+        Assert.Equal((CullStatus.Pick, false), Saved(db, id["a"]));
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["b"]));
+        Assert.Equal((CullStatus.Reject, false), Saved(db, id["c"]));
+        Assert.True(cull.Items.Single(i => i.Id == id["c"]).IsRejected);
+
+        cull.HandleKey(Key.Z, KeyModifiers.Control);
+        Assert.Equal((CullStatus.None, false), Saved(db, id["a"]));
+        Assert.Equal((CullStatus.None, false), Saved(db, id["c"]));
+
+        await cull.AutoCullCommand.ExecuteAsync(false);
+        Assert.Equal((CullStatus.Similar, false), Saved(db, id["b"]));
+        cull.HandleKey(Key.Z, KeyModifiers.Control);
+        Assert.Equal((CullStatus.Pick, true), Saved(db, id["b"]));
+    }
+
+    [AvaloniaFact]
+    public async Task KeysMoveOpenAndGoBackAndTheLargeViewMovesOnAfterAMark()
+    {
+        var (cull, db, id) = await OpenAsync(advanceAfterMark: true);
+        Assert.Equal(id["a"], cull.Current!.Id);
+
+        cull.HandleKey(Key.Right, KeyModifiers.None);
+        Assert.Equal(id["b"], cull.Current!.Id);
+        cull.HandleKey(Key.End, KeyModifiers.None);
+        Assert.Equal(id["c"], cull.Current!.Id); // end of the group
+        cull.HandleKey(Key.End, KeyModifiers.Control);
+        Assert.Equal(id["e"], cull.Current!.Id); // end of the shoot
+        cull.HandleKey(Key.Home, KeyModifiers.None);
+        Assert.Equal(id["d"], cull.Current!.Id);
+        cull.HandleKey(Key.Up, KeyModifiers.None);
+        Assert.Equal(id["a"], cull.Current!.Id); // groups: the group above
+
+        Assert.True(cull.HandleKey(Key.Enter, KeyModifiers.None));
+        Assert.True(cull.IsLoupe);
+        cull.HandleKey(Key.X, KeyModifiers.None);
+        Assert.Equal(id["b"], cull.Current!.Id); // moved on after the reject
+        cull.HandleKey(Key.P, KeyModifiers.None);
+        Assert.Equal(id["b"], cull.Current!.Id); // P stays to show the new pick
+
+        Assert.True(cull.HandleKey(Key.Escape, KeyModifiers.None));
+        Assert.True(cull.IsGroups);
+        Assert.False(cull.HandleKey(Key.Escape, KeyModifiers.None));
+        Assert.False(cull.HandleKey(Key.Q, KeyModifiers.None));
+        Assert.False(cull.HandleKey(Key.P, KeyModifiers.Alt));
+        Assert.Equal((CullStatus.Reject, true), Saved(db, id["a"]));
+
+        // The project opens again on the same photo and layout.
+        cull.SetModeCommand.Execute("grid");
+        var again = new CullViewModel(_main!.OpenProjectPage!);
+        Assert.Equal((id["b"], CullMode.Grid), (again.Current!.Id, again.Mode));
+        again.Detach();
+    }
+}
