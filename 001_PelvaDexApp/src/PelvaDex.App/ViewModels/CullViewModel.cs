@@ -22,8 +22,7 @@ public sealed class CullGroup(int number, IReadOnlyList<CullItemViewModel> items
     public IReadOnlyList<CullItemViewModel> Items { get; } = items;
     public string Header => $"Group {number}";
     public string Position => (Items.Count == 1 ? "1 photo" : $"{Items.Count} photos")
-        + (Items[0].Image.CaptureTime is { } time ? $" · {time:HH:mm:ss}" : "")
-        + (Items.Any(i => i.IsPick) ? "" : " · no pick");
+        + (Items[0].Image.CaptureTime is { } time ? $" · {time:HH:mm:ss}" : "");
 }
 
 /// <summary>
