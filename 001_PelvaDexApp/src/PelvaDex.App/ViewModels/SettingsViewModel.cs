@@ -34,8 +34,8 @@ public partial class SettingsViewModel : ViewModelBase
         // ClearGrade is offered when it's installed, or kept off the Mac
         // when it's already the saved choice.
         _targets = ClearGrade.IsInstalled || !AppPlatform.IsMac && s.OpenPicksIn == PicksTarget.ClearGrade
-            ? [PicksTarget.Lightroom, PicksTarget.ClearGrade, PicksTarget.None]
-            : [PicksTarget.Lightroom, PicksTarget.None];
+            ? [PicksTarget.Lightroom, PicksTarget.ClearGrade, PicksTarget.Nothing]
+            : [PicksTarget.Lightroom, PicksTarget.Nothing];
         OpenPicksChoices = _targets.Select(t => t switch
         {
             PicksTarget.Lightroom => "Lightroom Classic",

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -7,6 +8,8 @@ using PelvaDex.App.ViewModels;
 
 namespace PelvaDex.App.Views;
 
+[RequiresUnreferencedCode("Uses Avalonia XAML loader")]
+[RequiresDynamicCode("Uses Avalonia XAML loader")]
 public partial class MainWindow : Window
 {
     private MainWindowViewModel? _vm;

@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
+using PelvaDex.App;
 using PelvaDex.App.Controls;
 using PelvaDex.App.Services;
 using PelvaDex.App.Theme;

@@ -1,4 +1,3 @@
-using PelvaDex.Core.Models;
 using PelvaDex.App.ViewModels;
 
 namespace PelvaDex.App.Views;

@@ -7,11 +7,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using PelvaDex.App.Components;
-using PelvaDex.App.Dialogs;
 using PelvaDex.App.ViewModels;
-using PelvaDex.Core.Fractal;
-using PelvaDex.Core.Language;
 
 namespace PelvaDex.App.Views;
 
