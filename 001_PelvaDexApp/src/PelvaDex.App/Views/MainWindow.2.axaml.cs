@@ -32,8 +32,8 @@ public partial class MainWindow : Window
 
         var content = new ContentControl();
         Grid.SetColumn(content, 1);
-        content.Bind(ContentControl.ContentProperty, new Binding("CurrentView"));
-        content.Bind(IsEnabledProperty, new Binding("!LicenceRequired"));
+        content.Bind(ContentControl.ContentProperty, new Binding("CurrentPage"));
+        content.Bind(IsEnabledProperty, new Binding("!NeedsAgreement"));
         root.Children.Add(content);
 
         root.Children.Add(BuildUpdateBanner());
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
 
         var tour = new TourOverlay();
         Grid.SetColumnSpan(tour, 2);
-        tour.Bind(IsVisibleProperty, new Binding("TourActive"));
+        tour.Bind(IsVisibleProperty, new Binding("IsTouring"));
         root.Children.Add(tour);
 
         Content = root;
@@ -151,8 +151,8 @@ public partial class MainWindow : Window
         DockPanel.SetDock(brand, Dock.Top);
 
         var licenceText = new TextBlock { FontSize = 12.5, TextTrimming = TextTrimming.CharacterEllipsis };
-        licenceText.Bind(TextBlock.TextProperty, new Binding("LicenceStatus"));
-        licenceText.BindClass("attention", new Binding("LicenceNeedsAttention"), null!);
+        licenceText.Bind(TextBlock.TextProperty, new Binding("LicenseBadge"));
+        licenceText.BindClass("attention", new Binding("LicenseNeedsAttention"), null!);
         var licenceButton = new Button
         {
             Classes = { "nav" },
@@ -165,8 +165,8 @@ public partial class MainWindow : Window
                 Children = { MakeIcon("IconKey", 15), licenceText },
             },
         };
-        licenceButton.BindClass("active", new Binding("LicenceActive"), null!);
-        licenceButton.Bind(Button.CommandProperty, new Binding("OpenLicenceCommand"));
+        licenceButton.BindClass("active", new Binding("IsLicenseActive"), null!);
+        licenceButton.Bind(Button.CommandProperty, new Binding("ShowLicenseCommand"));
 
         var versionRun = new Run();
         versionRun.Bind(Run.TextProperty, new Binding("Version") { Mode = BindingMode.OneTime });
@@ -188,10 +188,10 @@ public partial class MainWindow : Window
                     Margin = new Thickness(-6, 0, -6, 8),
                     Children =
                     {
-                        NavButton("IconSliders", "Settings", "SettingsActive", "OpenSettingsCommand", tourId: "nav-settings"),
-                        NavButton("IconHelp", "Help", null, "OpenHelpCommand", tourId: "nav-help",
+                        NavButton("IconSliders", "Settings", "IsSettingsActive", "ShowSettingsCommand", tourId: "nav-settings"),
+                        NavButton("IconHelp", "Help", null, "GetHelpCommand", tourId: "nav-help",
                             tip: "Opens the PelvaDex guide at brightwater.example/pelvadex/help; ask a question at the bottom of it"),
-                        NavButton("IconEye", "Tour of this screen", null, "StartTourCommand", tourId: "nav-tour",
+                        NavButton("IconEye", "Tour of this screen", null, "ShowScreenTourCommand", tourId: "nav-tour",
                             tip: "A short tour of the screen you're on"),
                     },
                 },
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
             Margin = new Thickness(12, 0, 0, 8),
         };
-        projectName.Bind(TextBlock.TextProperty, new Binding("ProjectName"));
+        projectName.Bind(TextBlock.TextProperty, new Binding("OpenProjectName"));
         var project = new StackPanel
         {
             Spacing = 3,
@@ -232,12 +232,12 @@ public partial class MainWindow : Window
             {
                 Eyebrow("OPEN PROJECT", new Thickness(12, 0, 0, 4)),
                 projectName,
-                NavButton("IconImport", "Import", "ImportActive", "GoImportCommand"),
-                NavButton("IconGrid", "Cull", "CullActive", "GoCullCommand"),
-                NavButton("IconCheckCircle", "Approve", "ApproveActive", "GoApproveCommand"),
+                NavButton("IconImport", "Import", "IsProjectActive", "ShowOpenProjectCommand"),
+                NavButton("IconGrid", "Cull", "IsCullActive", "ShowCullCommand"),
+                NavButton("IconCheckCircle", "Approve", "IsApproveActive", "ShowApproveCommand"),
             },
         };
-        project.Bind(IsVisibleProperty, new Binding("HasProject"));
+        project.Bind(IsVisibleProperty, new Binding("HasOpenProject"));
 
         var menu = new StackPanel
         {
@@ -245,8 +245,8 @@ public partial class MainWindow : Window
             Children =
             {
                 Eyebrow("MENU", new Thickness(12, 0, 0, 8)),
-                NavButton("IconHome", "Home", "HomeActive", "GoHomeCommand"),
-                NavButton("IconPlus", "New project", "NewProjectActive", "NewProjectCommand", tourId: "nav-new"),
+                NavButton("IconHome", "Home", "IsHomeActive", "ShowHomeCommand"),
+                NavButton("IconPlus", "New project", "IsNewProjectActive", "ShowNewProjectCommand", tourId: "nav-new"),
                 project,
             },
         };
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
         };
         sidebar.SetValue(Border.BackgroundProperty, Res("CcSidebar"));
         sidebar.SetValue(Border.BorderBrushProperty, Res("CcBorder"));
-        sidebar.Bind(IsEnabledProperty, new Binding("!LicenceRequired"));
+        sidebar.Bind(IsEnabledProperty, new Binding("!NeedsAgreement"));
         return sidebar;
     }
 
@@ -311,9 +311,9 @@ public partial class MainWindow : Window
         DockPanel.SetDock(icon, Dock.Left);
 
         var later = CommandButton("Later", "DismissUpdateCommand", "ghost");
-        later.Bind(IsEnabledProperty, new Binding("!Updating"));
-        var update = CommandButton("Update now", "ApplyUpdateCommand", "accent");
-        update.Bind(IsEnabledProperty, new Binding("!Updating"));
+        later.Bind(IsEnabledProperty, new Binding("!IsUpdating"));
+        var update = CommandButton("Update now", "InstallUpdateCommand", "accent");
+        update.Bind(IsEnabledProperty, new Binding("!IsUpdating"));
         var buttons = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -324,9 +324,9 @@ public partial class MainWindow : Window
         };
         DockPanel.SetDock(buttons, Dock.Right);
 
-        return Banner("UpdateAvailable", "CcAccent", VerticalAlignment.Top, new Thickness(24, 14, 24, 14),
+        return Banner("HasUpdate", "CcAccent", VerticalAlignment.Top, new Thickness(24, 14, 24, 14),
             new Thickness(16, 10, 16, 10), 820,
-            new DockPanel { Children = { icon, buttons, BoundMessage("UpdateMessage") } });
+            new DockPanel { Children = { icon, buttons, BoundMessage("UpdateText") } });
     }
 
     private Border BuildLicenceNotice()
@@ -336,13 +336,13 @@ public partial class MainWindow : Window
         icon.Margin = new Thickness(0, 0, 12, 0);
         DockPanel.SetDock(icon, Dock.Left);
 
-        var ok = CommandButton("OK", "DismissLicenceNoticeCommand", "ghost");
+        var ok = CommandButton("OK", "DismissLicenseNoticeCommand", "ghost");
         ok.Margin = new Thickness(16, 0, 0, 0);
         DockPanel.SetDock(ok, Dock.Right);
 
-        return Banner("LicenceNoticeVisible", "CcSuccess", VerticalAlignment.Top, new Thickness(24, 14, 24, 14),
+        return Banner("HasLicenseNotice", "CcSuccess", VerticalAlignment.Top, new Thickness(24, 14, 24, 14),
             new Thickness(16, 10, 16, 10), 820,
-            new DockPanel { Children = { icon, ok, BoundMessage("LicenceNotice") } });
+            new DockPanel { Children = { icon, ok, BoundMessage("LicenseNotice") } });
     }
 
     private Border BuildErrorBanner()
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
     private Border BuildLicenceAgreement()
     {
         var updated = new Run();
-        updated.Bind(Run.TextProperty, new Binding("LicenceUpdated") { Mode = BindingMode.OneTime });
+        updated.Bind(Run.TextProperty, new Binding { Source = ViewModels.MainWindowViewModel.AgreementUpdated, Mode = BindingMode.OneTime });
         var intro = new TextBlock
         {
             Classes = { "muted" },
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
             },
         };
 
-        return Modal("LicenceRequired", new StackPanel
+        return Modal("NeedsAgreement", new StackPanel
         {
             Spacing = 20,
             Children =
@@ -465,15 +465,15 @@ public partial class MainWindow : Window
                         Bullet("• Our liability is limited to what you paid, as far as New Zealand law allows. Your consumer rights still apply."),
                     },
                 },
-                LinkButton("Read the full agreement", "OpenLicenceAgreementCommand", "Opens brightwater.example/licence-agreement"),
-                ChoiceRow(CommandButton("Exit", "ExitCommand"), CommandButton("I agree", "AcceptLicenceCommand", "accent")),
+                LinkButton("Read the full agreement", "OpenAgreementCommand", "Opens brightwater.example/licence-agreement"),
+                ChoiceRow(CommandButton("Exit", "DeclineAgreementCommand"), CommandButton("I agree", "AcceptAgreementCommand", "accent")),
             },
         });
     }
 
     private Border BuildTelemetryPrompt()
     {
-        return Modal("TelemetryPromptVisible", new StackPanel
+        return Modal("NeedsUsageAnswer", new StackPanel
         {
             Spacing = 20,
             Children =
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
                     },
                 },
                 LinkButton("Exactly what's sent", "OpenPrivacyCommand", "Opens brightwater.example/pelvadex/privacy"),
-                ChoiceRow(CommandButton("No thanks", "DeclineTelemetryCommand"), CommandButton("Yes, share", "AcceptTelemetryCommand", "accent")),
+                ChoiceRow(CommandButton("No thanks", "DeclineUsageCommand"), CommandButton("Yes, share", "AllowUsageCommand", "accent")),
             },
         });
     }

@@ -82,7 +82,7 @@ public partial class SettingsView : UserControl
             ColumnSpacing = 10,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        error.Bind(Visual.IsVisibleProperty, new Binding("ErrorMessage") { Converter = ObjectConverters.IsNotNull });
+        error.Bind(Visual.IsVisibleProperty, new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty });
         var errorIcon = new Icon { VerticalAlignment = VerticalAlignment.Top };
         errorIcon.SetValue(Icon.DataProperty, Resource("IconAlert"));
         errorIcon.SetValue(Icon.ForegroundProperty, Resource("CcDanger"));
@@ -128,15 +128,15 @@ public partial class SettingsView : UserControl
         body.Children.Add(Field("Base folder", baseFolder, CommandButton("Browse…", "BrowseBaseFolderCommand")));
 
         var pattern = new TextBox { FontFamily = new FontFamily("Cascadia Mono, Consolas, monospace") };
-        pattern.Bind(TextBox.TextProperty, new Binding("FolderPattern"));
-        var reset = CommandButton("Reset", "ResetFolderPatternCommand");
+        pattern.Bind(TextBox.TextProperty, new Binding("FolderNamePattern"));
+        var reset = CommandButton("Reset", "ResetPatternCommand");
         reset.Classes.Add("ghost");
         var patternField = Field("Folder naming pattern", pattern, reset);
 
         var patternInfo = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 12 };
         patternInfo.Children.Add(Caption("Use <Shoot Name>, <Project Type> or a date format such as <yyyy-MM-dd>."));
         var preview = new TextBlock();
-        preview.Bind(TextBlock.TextProperty, new Binding("FolderPatternPreview"));
+        preview.Bind(TextBlock.TextProperty, new Binding("PatternExample"));
         preview.SetValue(TextBlock.ForegroundProperty, Resource("CcAccentText"));
         var pill = new Border { Child = preview };
         Grid.SetColumn(pill, 1);
@@ -159,27 +159,27 @@ public partial class SettingsView : UserControl
 
         var target = new StackPanel { Spacing = 8 };
         target.Children.Add(Text("Open the picks in", "label"));
-        target.Children.Add(ChoiceBox("ApproveTargets", "ApproveTargetIndex"));
+        target.Children.Add(ChoiceBox("OpenPicksChoices", "OpenPicksChoice"));
         var classicNote = Caption("Lightroom Classic: the template catalog is copied into the project and your picks are flagged.");
-        classicNote.Bind(Visual.IsVisibleProperty, new Binding("IsLightroomClassic"));
+        classicNote.Bind(Visual.IsVisibleProperty, new Binding("IsLightroomTarget"));
         target.Children.Add(classicNote);
         body.Children.Add(target);
 
         var catalog = new TextBox { PlaceholderText = "A blank catalog made with File → New Catalog (.lrcat)" };
         catalog.Bind(TextBox.TextProperty, new Binding("TemplateCatalogPath"));
         var catalogField = Field("Template catalog", catalog, CommandButton("Browse…", "BrowseTemplateCatalogCommand"));
-        catalogField.Bind(Visual.IsVisibleProperty, new Binding("IsLightroomClassic"));
+        catalogField.Bind(Visual.IsVisibleProperty, new Binding("IsLightroomTarget"));
         body.Children.Add(catalogField);
 
         var lightroom = new TextBox { PlaceholderText = AppPlatform.LightroomPlaceholder };
-        lightroom.Bind(TextBox.TextProperty, new Binding("LightroomPath"));
+        lightroom.Bind(TextBox.TextProperty, new Binding("LightroomExePath"));
         var lightroomField = Field(AppPlatform.LightroomLabel, lightroom, CommandButton("Browse…", "BrowseLightroomCommand"));
-        lightroomField.Bind(Visual.IsVisibleProperty, new Binding("IsLightroomClassic"));
+        lightroomField.Bind(Visual.IsVisibleProperty, new Binding("IsLightroomTarget"));
         body.Children.Add(lightroomField);
 
         var similar = new StackPanel { Spacing = 8 };
         similar.Children.Add(Text("Similar (blue) shots at approval", "label"));
-        similar.Children.Add(ChoiceBox("SimilarOptions", "SimilarOptionIndex"));
+        similar.Children.Add(ChoiceBox("SimilarChoices", "SimilarChoice"));
         similar.Children.Add(Caption("Picks always go, flagged Pick. Similar shots can go too, with a blue label, or stay in the Images folder."));
         body.Children.Add(similar);
 
@@ -192,7 +192,7 @@ public partial class SettingsView : UserControl
         body.Children.Add(Text("Culling", "h2"));
         body.Children.Add(CheckOption(
             "In the large photo view, move to the next photo after A (add pick), X (reject) or B (similar)",
-            "AdvanceAfterCull"));
+            "AdvanceAfterMark"));
         body.Children.Add(Caption(AppPlatform.AdvanceNote));
 
         return Card(IconRow("IconGrid", "Auto,*", body));
@@ -205,11 +205,11 @@ public partial class SettingsView : UserControl
         body.Children.Add(CheckOption("Learn from the photos I choose", "LearnFromChoices"));
         body.Children.Add(Caption(AppPlatform.LearningNote));
         var summary = Muted(string.Empty);
-        summary.Bind(TextBlock.TextProperty, new Binding("LearningSummary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("LearnedText"));
         body.Children.Add(summary);
 
         var row = IconRow("IconStar", "Auto,*,Auto", body);
-        var forget = CommandButton("Forget what it learned", "ResetLearningCommand");
+        var forget = CommandButton("Forget what it learned", "ForgetLearningCommand");
         Grid.SetColumn(forget, 2);
         forget.VerticalAlignment = VerticalAlignment.Center;
         ToolTip.SetTip(forget, "The auto cull goes back to its standard ranking");
@@ -222,11 +222,11 @@ public partial class SettingsView : UserControl
     {
         var body = new StackPanel { Spacing = 8 };
         body.Children.Add(Text("Privacy", "h2"));
-        var share = CheckOption("Share usage statistics to help improve PelvaDex", "ShareUsageStatistics");
-        share.Bind(InputElement.IsEnabledProperty, new Binding("!UsageStatisticsLocked"));
+        var share = CheckOption("Share usage statistics to help improve PelvaDex", "ShareUsage");
+        share.Bind(InputElement.IsEnabledProperty, new Binding("!UsageLocked"));
         body.Children.Add(share);
         var note = Caption(string.Empty);
-        note.Bind(TextBlock.TextProperty, new Binding("UsageStatisticsNote"));
+        note.Bind(TextBlock.TextProperty, new Binding("UsageNote"));
         body.Children.Add(note);
 
         var row = IconRow("IconShield", "Auto,*,Auto", body);
@@ -282,15 +282,15 @@ public partial class SettingsView : UserControl
             Padding = new Thickness(12, 4, 12, 4),
         };
         licence.Classes.Add("ghost");
-        licence.Bind(ContentControl.ContentProperty, new Binding("LicenceText"));
-        licence.Bind(Button.CommandProperty, new Binding("OpenLicenceCommand"));
+        licence.Bind(ContentControl.ContentProperty, new Binding("AgreementText"));
+        licence.Bind(Button.CommandProperty, new Binding("OpenAgreementCommand"));
         ToolTip.SetTip(licence, "Opens studio.example/licence-agreement");
         body.Children.Add(licence);
 
         var row = IconRow("IconRefresh", "Auto,*,Auto", body);
         var check = CommandButton("Check for updates", "CheckForUpdatesCommand");
         Grid.SetColumn(check, 2);
-        check.Bind(InputElement.IsEnabledProperty, new Binding("!IsCheckingForUpdates"));
+        check.Bind(InputElement.IsEnabledProperty, new Binding("!IsCheckingUpdates"));
         check.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(check);
 
@@ -358,16 +358,16 @@ public partial class SettingsView : UserControl
         };
         types.Classes.Add("plain");
         types.Bind(ItemsControl.ItemsSourceProperty, new Binding("ProjectTypes"));
-        types.Bind(ListBox.SelectedItemProperty, new Binding("SelectedProjectType"));
+        types.Bind(ListBox.SelectedItemProperty, new Binding("SelectedType"));
         var inset = new Border { Padding = new Thickness(4), Child = types };
         inset.Classes.Add("inset");
         listColumn.Children.Add(inset);
 
         var tools = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
-        tools.Children.Add(IconButton("IconPlus", "AddProjectTypeCommand", "Add type"));
-        tools.Children.Add(IconButton("IconArrowUp", "MoveProjectTypeUpCommand", "Move up"));
-        tools.Children.Add(IconButton("IconArrowDown", "MoveProjectTypeDownCommand", "Move down"));
-        tools.Children.Add(IconButton("IconTrash", "RemoveProjectTypeCommand", "Remove type"));
+        tools.Children.Add(IconButton("IconPlus", "AddTypeCommand", "Add type"));
+        tools.Children.Add(IconButton("IconArrowUp", "MoveTypeUpCommand", "Move up"));
+        tools.Children.Add(IconButton("IconArrowDown", "MoveTypeDownCommand", "Move down"));
+        tools.Children.Add(IconButton("IconTrash", "RemoveTypeCommand", "Remove type"));
         listColumn.Children.Add(tools);
         editor.Children.Add(listColumn);
 
@@ -376,7 +376,7 @@ public partial class SettingsView : UserControl
             ContentTemplate = new FuncDataTemplate<ProjectTypeEditorViewModel>((type, _) => CreateTypeEditor(type)),
         };
         Grid.SetColumn(selected, 1);
-        selected.Bind(ContentControl.ContentProperty, new Binding("SelectedProjectType"));
+        selected.Bind(ContentControl.ContentProperty, new Binding("SelectedType"));
         editor.Children.Add(selected);
         body.Children.Add(editor);
 
