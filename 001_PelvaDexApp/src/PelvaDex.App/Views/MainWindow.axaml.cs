@@ -36,6 +36,8 @@ public partial class MainWindow : Window
         if (_vm != null) _vm.PropertyChanged -= OnVmChanged;
         _vm = DataContext as MainWindowViewModel;
         if (_vm != null) _vm.PropertyChanged += OnVmChanged;
+        // A tour step is offered only when its control is on screen in this window.
+        if (_vm != null) _vm.TourTargetExists = id => Controls.Tour.Find(this, id) is not null;
     }
 
     // When a new page appears (or the usage-answer modal opens), give it a moment then show the tour.

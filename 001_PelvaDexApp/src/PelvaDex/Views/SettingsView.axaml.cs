@@ -383,6 +383,32 @@ public partial class SettingsView : UserControl
         return Card(body, "set-types");
     }
 
+    /// <summary>One row of the project-type list: the type's name, following edits.</summary>
+    private static Control CreateTypeListItem(ProjectTypeEditorViewModel type)
+    {
+        var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        name.Bind(TextBlock.TextProperty, new Binding(nameof(ProjectTypeEditorViewModel.Name)));
+        return name;
+    }
+
+    /// <summary>The selected type's name and thresholds.</summary>
+    private static Control CreateTypeEditor(ProjectTypeEditorViewModel type) => new ProjectTypeEditorView();
+
+    /// <summary>The accent chips wrap onto as many lines as they need.</summary>
+    private static Panel CreateAccentPanel() => new WrapPanel();
+
+    /// <summary>One accent choice: a swatch of the colour and its name.</summary>
+    private static Control CreateAccentChip(AccentChoice choice) => new StackPanel
+    {
+        Orientation = Orientation.Horizontal,
+        Spacing = 8,
+        Children =
+        {
+            new Avalonia.Controls.Shapes.Ellipse { Width = 14, Height = 14, Fill = choice.Brush, VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = choice.Name, VerticalAlignment = VerticalAlignment.Center },
+        },
+    };
+
     private static object? Resource(string key) => Application.Current?.FindResource(key);
 
     private static TextBlock Text(string text, string cssClass)
