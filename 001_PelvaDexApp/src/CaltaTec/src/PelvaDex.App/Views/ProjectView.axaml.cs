@@ -13,12 +13,12 @@ namespace PelvaDex.App.Views;
 
 public partial class ProjectView : UserControl
 {
-     private static readonly FuncDataTemplate<object> NamedItemTemplate = new((item, _) => new TextBlock
+     public static readonly FuncDataTemplate<object> NamedItemTemplate = new((item, _) => new TextBlock
      {
-          [!TextBlock.TextProperty] = new Binding("Name")
+          [!TextBlock.TextProperty] = new Binding("DisplayName")
      });
 
-     private static readonly FuncDataTemplate<object> TextLineTemplate = new((item, _) => new TextBlock
+     public static readonly FuncDataTemplate<object> TextLineTemplate = new((item, _) => new TextBlock
      {
           [!TextBlock.TextProperty] = new Binding(),
           TextWrapping = TextWrapping.Wrap,
