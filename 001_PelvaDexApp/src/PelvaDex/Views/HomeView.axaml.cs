@@ -3,16 +3,10 @@ using Avalonia.Markup.Xaml;
 
 namespace PelvaDex.App.Views;
 
-public class HomeView : UserControl
+public partial class HomeView : UserControl
 {
     public HomeView()
     {
         InitializeComponent();
-    }
-
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using PelvaDex.App;
@@ -123,7 +124,7 @@ public partial class SettingsView : UserControl
         heading.Children.Add(Muted("Where new projects go and how their folders are named.", wrap: false));
         body.Children.Add(IconRow("IconFolder", "Auto,*", heading));
 
-        var baseFolder = new TextBox { PlaceholderText = "e.g. D:\\Photos\\Shoots" };
+        var baseFolder = new TextBox { Watermark = "e.g. D:\\Photos\\Shoots" };
         baseFolder.Bind(TextBox.TextProperty, new Binding("BaseFolder"));
         body.Children.Add(Field("Base folder", baseFolder, CommandButton("Browse…", "BrowseBaseFolderCommand")));
 
@@ -165,13 +166,13 @@ public partial class SettingsView : UserControl
         target.Children.Add(classicNote);
         body.Children.Add(target);
 
-        var catalog = new TextBox { PlaceholderText = "A blank catalog made with File → New Catalog (.lrcat)" };
+        var catalog = new TextBox { Watermark = "A blank catalog made with File → New Catalog (.lrcat)" };
         catalog.Bind(TextBox.TextProperty, new Binding("TemplateCatalogPath"));
         var catalogField = Field("Template catalog", catalog, CommandButton("Browse…", "BrowseTemplateCatalogCommand"));
         catalogField.Bind(Visual.IsVisibleProperty, new Binding("IsLightroomTarget"));
         body.Children.Add(catalogField);
 
-        var lightroom = new TextBox { PlaceholderText = AppPlatform.LightroomPlaceholder };
+        var lightroom = new TextBox { Watermark = AppPlatform.LightroomPlaceholder };
         lightroom.Bind(TextBox.TextProperty, new Binding("LightroomExePath"));
         var lightroomField = Field(AppPlatform.LightroomLabel, lightroom, CommandButton("Browse…", "BrowseLightroomCommand"));
         lightroomField.Bind(Visual.IsVisibleProperty, new Binding("IsLightroomTarget"));
