@@ -14,6 +14,7 @@ using PelvaDex.Core.Settings;
 namespace PelvaDex.Tests;
 
 /// <summary>The shell: every page opens in the real main window, settings save and load, and New project stays locked without a licence.</summary>
+[Collection("Global state")]
 public sealed class ShellTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pelvadex-shell-" + Guid.NewGuid().ToString("N"))).FullName;
