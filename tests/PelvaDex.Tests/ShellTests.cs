@@ -62,7 +62,8 @@ public sealed class ShellTests : IDisposable
                 Assert.True(vm.CurrentPage.GetType().Name.StartsWith(page), $"{page} didn't open: {vm.CurrentPage.GetType().Name}");
                 var view = window.GetVisualDescendants().OfType<UserControl>().FirstOrDefault(v => v.DataContext == vm.CurrentPage);
                 Assert.True(view is not null, $"{page} has no view");
-                Assert.Empty(sink.Take());
+                var errors = sink.Take();
+                Assert.True(errors.Count == 0, $"{page}:\n" + string.Join("\n", errors));
                 var blank = window.GetVisualDescendants().OfType<Icon>().Where(i => i.Data is null).ToList();
                 Assert.True(blank.Count == 0, $"{page}: {blank.Count} icon(s) without a geometry");
             }
@@ -86,7 +87,7 @@ public sealed class ShellTests : IDisposable
         }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void SettingsSavedOnTheSettingsPageLoadBack()
     {
         var main = Main();
@@ -112,7 +113,7 @@ public sealed class ShellTests : IDisposable
         Assert.Equal(ProjectType.Defaults.Select(t => t.Name), loaded.ProjectTypes.Take(ProjectType.Defaults.Count).Select(t => t.Name));
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void SettingsRefuseABaseFolderThatDoesNotExistAndKeepTheSavedOne()
     {
         var main = Main(new AppSettings { BaseFolder = _dir });
@@ -125,7 +126,7 @@ public sealed class ShellTests : IDisposable
         Assert.Equal(_dir, new SettingsStore(Settings).Load().BaseFolder);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void NewProjectStaysLockedWithoutALicenceAndCreatesNothing()
     {
         var shoots = Directory.CreateDirectory(Path.Combine(_dir, "Shoots")).FullName;
@@ -167,8 +168,10 @@ public sealed class ShellTests : IDisposable
 
         public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
         {
-            if (IsEnabled(level, area))
-                _errors.Add($"{area}: {messageTemplate} [{string.Join(" | ", propertyValues)}] on {source}");
+            if (!IsEnabled(level, area)) return;
+            var values = new Queue<object?>(propertyValues);
+            _errors.Add(System.Text.RegularExpressions.Regex.Replace(messageTemplate, @"\{\w+\}",
+                _ => values.Count > 0 ? values.Dequeue()?.ToString() ?? "null" : "?") + $" ({source})");
         }
     }
 }

@@ -36,9 +36,9 @@ public class TourOverlay : Panel
         var counter = new TextBlock { Classes = { "caption" }, VerticalAlignment = VerticalAlignment.Center };
         counter.Bind(TextBlock.TextProperty, new Binding(nameof(MainWindowViewModel.TourCounter)));
         var title = new TextBlock { Classes = { "h3" }, TextWrapping = TextWrapping.Wrap };
-        title.Bind(TextBlock.TextProperty, new Binding("CurrentTourStep.Title"));
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(TourStep.Title)));
         var body = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
-        body.Bind(TextBlock.TextProperty, new Binding("CurrentTourStep.Body"));
+        body.Bind(TextBlock.TextProperty, new Binding(nameof(TourStep.Body)));
 
         var skip = Command("Skip tour", nameof(MainWindowViewModel.EndTourCommand), "ghost");
         skip.Bind(IsVisibleProperty, new Binding("!" + nameof(MainWindowViewModel.IsLastTourStep)));
@@ -52,7 +52,9 @@ public class TourOverlay : Panel
         var foot = new DockPanel { Margin = new Thickness(0, 8, 0, 0), Children = { counter, buttons } };
         DockPanel.SetDock(counter, Dock.Left);
 
-        _card.Child = new StackPanel { Spacing = 8, Children = { title, body, foot } };
+        var step = new StackPanel { Spacing = 8, Children = { title, body } };
+        step.Bind(DataContextProperty, new Binding(nameof(MainWindowViewModel.CurrentTourStep)));
+        _card.Child = new StackPanel { Spacing = 8, Children = { step, foot } };
         Children.Add(_ring);
         Children.Add(_card);
 
