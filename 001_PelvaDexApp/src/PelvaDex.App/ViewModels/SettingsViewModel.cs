@@ -165,7 +165,7 @@ public partial class SettingsViewModel : ViewModelBase
     /// that lands on "you're on the latest version" doesn't look like nothing
     /// happened, and the spinner stops by itself.</summary>
     [ObservableProperty]
-    private string _updateStatus = "";
+    private string? _updateStatus;
 
     [ObservableProperty]
     private bool _isCheckingUpdates;
