@@ -169,6 +169,9 @@ public sealed class ShellTests : IDisposable
         public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
         {
             if (!IsEnabled(level, area)) return;
+            // A null step in a path ("Current.Status" before any photo is chosen) is a page's
+            // empty state, not a wrong name: the error is everything else.
+            if (propertyValues.Any(v => v?.ToString() == "Value is null.")) return;
             var values = new Queue<object?>(propertyValues);
             _errors.Add(System.Text.RegularExpressions.Regex.Replace(messageTemplate, @"\{\w+\}",
                 _ => values.Count > 0 ? values.Dequeue()?.ToString() ?? "null" : "?") + $" ({source})");
