@@ -1,5 +1,9 @@
 using System.Text.Json;
+using Avalonia.Headless.XUnit;
+using PelvaDex.App.Services;
+using PelvaDex.App.ViewModels;
 using PelvaDex.Core.Approval;
+using PelvaDex.Core.Licensing;
 using PelvaDex.Core.Projects;
 using PelvaDex.Core.Settings;
 using Xunit;
@@ -18,6 +22,8 @@ public sealed class ApprovalTests : IDisposable
 
     public ApprovalTests()
     {
+        Core.Culling.Learning.UseFile(Path.Combine(_temp, "learning.json"));
+        Core.Telemetry.Usage.UseFolder(Path.Combine(_temp, "usage"));
         _project = new ProjectService().Create(Path.Combine(_temp, "2026-12-05 Ames Wedding"), "Ames Wedding",
             ProjectType.Defaults[0], new DateOnly(2026, 12, 5));
         _template = Path.Combine(_temp, "Template.lrcat");
@@ -30,6 +36,7 @@ public sealed class ApprovalTests : IDisposable
 
     public void Dispose()
     {
+        Core.Culling.Learning.Enabled = false;
         _project.Dispose();
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Directory.Delete(_temp, recursive: true);
@@ -123,6 +130,46 @@ public sealed class ApprovalTests : IDisposable
         Assert.Equal("Images/day 2/c.jpg", PathOf("Images/day 2/c.jpg"));
         Assert.False(approval.IsApproved);
         Assert.False(File.Exists(_project.Paths.PicksManifest));
+    }
+
+    /// <summary>The Approve page as the program opens it, on a settings file in the temp folder and a
+    /// real licence manager with no licence.</summary>
+    private ApproveViewModel ApprovePage()
+    {
+        var main = new MainWindowViewModel(new SettingsStore(Path.Combine(_temp, "settings.json")), new ProjectService(),
+            new DialogService(() => null), new LicenseManager(Path.Combine(_temp, "license.json")));
+        main.ShowProject(_project);
+        main.OpenProjectPage!.StopBackgroundWork();
+        main.ShowApprove();
+        return Assert.IsType<ApproveViewModel>(main.CurrentPage);
+    }
+
+    [AvaloniaFact]
+    public async Task ApprovePage_IsLockedWithoutALicence_AndMovesNothing()
+    {
+        var page = ApprovePage();
+
+        Assert.True(page.NeedsActivation);
+        Assert.False(page.ApproveCommand.CanExecute(null));
+        await page.ApproveCommand.ExecuteAsync(null);
+        await page.ApproveAnywayCommand.ExecuteAsync(null);
+        await page.AnswerSimilarCommand.ExecuteAsync(true);
+
+        Assert.False(page.IsApproved);
+        Assert.Equal("Images/day 2/c.jpg", PathOf("Images/day 2/c.jpg"));
+        Assert.True(File.Exists(Path.Combine(_project.Paths.Images, "day 2", "c.jpg")));
+        Assert.False(File.Exists(_project.Paths.PicksManifest));
+        Assert.Null(page.SuccessMessage);
+    }
+
+    [AvaloniaFact]
+    public void ApprovePage_WarnsOfTheGroupsWithNoPick()
+    {
+        var page = ApprovePage();
+
+        Assert.True(page.HasWarning);
+        Assert.Equal("2 groups have no pick yet.", page.WarningText); // b (similar) and d (no colour), each on its own
+        Assert.Equal((1, 1, 1), (page.PickCount, page.SimilarCount, page.RejectCount));
     }
 
     private static CullImage Image(long id, int? group, CullStatus status) =>
