@@ -16,8 +16,8 @@ public sealed class LightroomPluginInstaller(string? modulesFolder = null)
     /// ~/Library/Application Support/Adobe/Lightroom/Modules on a Mac.</summary>
     public string ModulesFolder { get; } = modulesFolder ?? Path.Combine(
         OperatingSystem.IsMacOS()
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support")
-            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), "Library", "Application Support")
+            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "Adobe", "Lightroom", "Modules");
 
     private string PluginFolder => Path.Combine(ModulesFolder, PluginFolderName);
