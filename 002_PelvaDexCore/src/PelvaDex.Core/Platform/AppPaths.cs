@@ -16,7 +16,7 @@ public static class AppPaths
     public static string UserDataRoot => UserDataRootFor(
         OperatingSystem.IsMacOS(),
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create));
 
     /// <summary><c>{UserDataRoot}/PelvaDex</c>.</summary>
     public static string DataFolder => Path.Combine(UserDataRoot, "PelvaDex");

@@ -218,6 +218,7 @@ public partial class CullView : UserControl
                 var first = role is "" ? _vm.FirstRole : role;
                 var people = role is "" ? _vm.FirstRolePeople : await _vm.PeopleForRoleAsync(role);
                 var name = await FaceNameDialog.Ask(label, people);
+                Focus(); // the keys go back to the culling area once the dialog has closed
                 if (name is not null)
                 {
                     _vm.AssignPersonCommand.Execute((face, name, role: first));
