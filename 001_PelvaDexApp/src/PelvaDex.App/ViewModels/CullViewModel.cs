@@ -65,7 +65,7 @@ public partial class CullViewModel : ViewModelBase
         var db = _project.Database;
         var lastId = long.TryParse(db.GetState(StatePhoto), out var id) ? id : (long?)null;
         var lastMode = db.GetState(StateMode);
-        Load();
+        Reload();
         if (Enum.TryParse<CullMode>(lastMode, out var mode)) Mode = mode;
         if (mode is CullMode.Groups or CullMode.Grid) _thumbMode = mode;
         Current = Items.FirstOrDefault(i => i.Id == lastId) ?? Items.FirstOrDefault();
@@ -108,22 +108,7 @@ public partial class CullViewModel : ViewModelBase
         }
     }
 
-    private void Load()
-    {
-        var db = _project.Database;
-        _faces = db.GetFaces();
-        _all.Clear();
-        foreach (var image in db.GetCullImages())
-        {
-            var item = new CullItemViewModel(image, RequestThumbnail);
-            item.SetFaces(_faces.GetValueOrDefault(image.Id) ?? [], _project.Info.Thresholds);
-            _all.Add(item);
-        }
-        RebuildGroups();
-        ApplyFilters();
-    }
-
-    /// <summary>Reads the photos again after a regroup, an auto cull or new photos, keeping each photo's view model.</summary>
+    /// <summary>Reads the photos, and again after a regroup, an auto cull or new photos, keeping each photo's view model.</summary>
     public void Reload()
     {
         if (_detached) return;

@@ -6,7 +6,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using PelvaDex.App;
 using PelvaDex.App.Controls;
 using PelvaDex.App.Services;
 using PelvaDex.App.Theme;
