@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using PelvaDex.Core.Platform;
 
 namespace PelvaDex.Core.Approval;
 
@@ -14,11 +15,7 @@ public sealed class LightroomPluginInstaller(string? modulesFolder = null)
 
     /// <summary>Lightroom Classic's Modules folder: %APPDATA%\Adobe\Lightroom\Modules on Windows,
     /// ~/Library/Application Support/Adobe/Lightroom/Modules on a Mac.</summary>
-    public string ModulesFolder { get; } = modulesFolder ?? Path.Combine(
-        OperatingSystem.IsMacOS()
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), "Library", "Application Support")
-            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
-        "Adobe", "Lightroom", "Modules");
+    public string ModulesFolder { get; } = modulesFolder ?? Path.Combine(AppPaths.UserDataRoot, "Adobe", "Lightroom", "Modules");
 
     private string PluginFolder => Path.Combine(ModulesFolder, PluginFolderName);
 
