@@ -17,9 +17,9 @@ public sealed class GroupingService(Project project)
         var t = project.Info.Thresholds;
         var offsets = db.GetCameraOffsets().ToDictionary(o => o.CameraKey, o => o.OffsetSeconds);
         var prints = db.GetFingerprints();
+        // GetCullImages is already in this order: capture time corrected by the camera's offset.
         var images = db.GetCullImages()
             .Select(i => (i.Id, i.GroupIndex, Time: i.CaptureTime?.AddSeconds(i.CameraKey is { } key ? offsets.GetValueOrDefault(key) : 0)))
-            .OrderBy(i => i.Time ?? DateTime.MaxValue)
             .ToList();
 
         var groups = new Dictionary<long, int>();
