@@ -225,15 +225,14 @@ public partial class CullViewModel : ViewModelBase
     private void SetMode(string mode) => Mode = Enum.Parse<CullMode>(mode, ignoreCase: true);
 
     /// <summary>The tile's width in pixels; every tile is the same size.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ThumbWidth), nameof(ThumbHeight))]
-    public partial double TileSize { get; set; } = 160;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ThumbHeight))]
+    public partial double ThumbWidth { get; set; } = 160;
 
-    public double ThumbWidth => TileSize;
-    public double ThumbHeight => Math.Round(TileSize * 2 / 3);
+    public double ThumbHeight => Math.Round(ThumbWidth * 2 / 3);
 
     [ObservableProperty] public partial int Columns { get; set; } = 4;
 
-    partial void OnTileSizeChanged(double value) => UpdateColumns();
+    partial void OnThumbWidthChanged(double value) => UpdateColumns();
     partial void OnColumnsChanged(int value) => RebuildRows();
 
     /// <summary>The grid's usable width, so the rows hold as many tiles as fit.</summary>
@@ -244,9 +243,9 @@ public partial class CullViewModel : ViewModelBase
     }
 
     /// <summary>One size step bigger (+1) or smaller (-1).</summary>
-    public void ResizeTiles(int steps) => TileSize = Math.Clamp(TileSize + steps * TileStep, 80, 400);
+    public void ResizeTiles(int steps) => ThumbWidth = Math.Clamp(ThumbWidth + steps * TileStep, 80, 400);
 
-    private void UpdateColumns() => Columns = Math.Max(1, (int)((_gridWidth + 8) / (TileSize + 8)));
+    private void UpdateColumns() => Columns = Math.Max(1, (int)((_gridWidth + 8) / (ThumbWidth + 8)));
 
     // ---- Filters ----
 
@@ -585,8 +584,6 @@ public partial class CullViewModel : ViewModelBase
     /// <summary>The project's two roles: the bride and groom at a wedding, a main and a second person otherwise.</summary>
     public string FirstRole { get; }
     public string SecondRole { get; }
-    public string FirstRoleLabel => FirstRole;
-    public string SecondRoleLabel => SecondRole;
     public string ActiveRoleLabel => "Name this person";
     public string RoleLabel(string role) => $"This is the {role.ToLowerInvariant()}";
 
