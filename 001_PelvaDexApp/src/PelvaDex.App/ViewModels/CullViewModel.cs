@@ -585,8 +585,6 @@ public partial class CullViewModel : ViewModelBase
     /// <summary>The project's two roles: the bride and groom at a wedding, a main and a second person otherwise.</summary>
     public string FirstRole { get; }
     public string SecondRole { get; }
-    public string FirstRoleLabel => FirstRole;
-    public string SecondRoleLabel => SecondRole;
     public string ActiveRoleLabel => "Name this person";
     public string RoleLabel(string role) => $"This is the {role.ToLowerInvariant()}";
 

@@ -211,7 +211,7 @@ public partial class CullView : UserControl
         }
         Control MakeRoleItem(string role, int slot)
         {
-            var label = slot == 0 ? _vm.FirstRoleLabel : _vm.SecondRoleLabel;
+            var label = slot == 0 ? _vm.FirstRole : _vm.SecondRole;
             var item = new MenuItem { Header = role is not "" ? _vm.RoleLabel(role) : _vm.ActiveRoleLabel };
             item.Click += async (_, _) =>
             {
