@@ -67,7 +67,6 @@ public partial class CullViewModel : ViewModelBase
         var lastMode = db.GetState(StateMode);
         Reload();
         if (Enum.TryParse<CullMode>(lastMode, out var mode)) Mode = mode;
-        if (mode is CullMode.Groups or CullMode.Grid) _thumbMode = mode;
         Current = Items.FirstOrDefault(i => i.Id == lastId) ?? Items.FirstOrDefault();
 
         _page.PreviewReady += OnPreviewReady;
