@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -43,8 +44,5 @@ public static partial class Converters
         _ => Brushes.Transparent,
     };
 
-    private static IBrush Resource(string key) =>
-        Application.Current is { } app && app.TryGetResource(key, app.ActualThemeVariant, out var value) && value is IBrush brush
-            ? brush
-            : Brushes.Transparent;
+    private static IBrush Resource(string key) => Application.Current?.FindResource(key) as IBrush ?? Brushes.Transparent;
 }

@@ -653,9 +653,13 @@ public partial class CullViewModel : ViewModelBase
 
     private string? RoleOf(PersonCandidate candidate)
     {
-        var index = _people.ToList().FindIndex(p => FaceRecognizer.Similarity(p.Embedding, candidate.Embedding) >= People.KeyMatchMin);
+        var index = IndexOfPerson(candidate.Embedding);
         return index < 0 ? null : index == 0 ? FirstRole : index == 1 ? SecondRole : _people[index].Role;
     }
+
+    /// <summary>Where the key person with this face stands among the project's key people, or -1.</summary>
+    private int IndexOfPerson(float[] embedding) =>
+        _people.ToList().FindIndex(p => FaceRecognizer.Similarity(p.Embedding, embedding) >= People.KeyMatchMin);
 
     /// <summary>Choosing a person gives them the first free role; choosing them again takes it off.</summary>
     [RelayCommand]
@@ -664,7 +668,7 @@ public partial class CullViewModel : ViewModelBase
         if (choice is null) return;
         if (choice.IsChosen)
         {
-            var index = _people.ToList().FindIndex(p => FaceRecognizer.Similarity(p.Embedding, choice.Candidate.Embedding) >= People.KeyMatchMin);
+            var index = IndexOfPerson(choice.Candidate.Embedding);
             if (index >= 0) SetKeyPerson(index, null);
             return;
         }
