@@ -60,7 +60,6 @@ public sealed class Updater
     /// <summary>Downloads the update, then closes PelvaDex, applies it and starts the new version.</summary>
     public async Task InstallAndRestartAsync(UpdateInfo update)
     {
-        if (!IsInstalled) throw new InvalidOperationException("This copy wasn't installed by the installer, so it can't update itself.");
         await _manager!.DownloadUpdatesAsync(update);
         _manager.ApplyUpdatesAndRestart(update.TargetFullRelease);
     }

@@ -72,16 +72,9 @@ public partial class NewProjectViewModel : ViewModelBase
             return;
         }
 
-        var root = ProjectFolderPreview!;
-        if (Directory.Exists(root) || File.Exists(root))
-        {
-            ErrorMessage = $"A folder named \"{Path.GetFileName(root)}\" already exists in the base folder. Choose another name or date.";
-            return;
-        }
-
         try
         {
-            _main.ShowProject(_main.Projects.Create(root, ShootName.Trim(), SelectedProjectType, Date));
+            _main.ShowProject(_main.Projects.Create(ProjectFolderPreview!, ShootName.Trim(), SelectedProjectType, Date));
         }
         catch (Exception ex) when (ex is ProjectException or IOException or UnauthorizedAccessException)
         {
