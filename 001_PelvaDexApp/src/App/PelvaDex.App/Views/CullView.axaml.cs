@@ -247,7 +247,7 @@ public partial class CullView : UserControl
         {
             return;
         }
-        var item = control.DataContext as CullItemViewModel ?? _vm.Current;
+        var item = control.DataContext as CullItemViewModel ?? (control.DataContext as CompareTile)?.Item ?? _vm.Current;
         if (item is null)
         {
             return;
