@@ -1,8 +1,13 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using PelvaDex.App.Services;
 using PelvaDex.App.ViewModels;
+using PelvaDex.App.Views;
 using PelvaDex.Core.Licensing;
 using PelvaDex.Core.Projects;
 using PelvaDex.Core.Settings;
@@ -153,6 +158,12 @@ public sealed class CullTests : IDisposable
         Assert.Equal("bd", Shown());
         cull.ShowPicks = cull.ShowSimilar = cull.ShowUnviewed = false;
         Assert.Equal("abcde", Shown());
+
+        // Compare follows the filter: when it leaves no photo, there is nothing to compare.
+        cull.SetModeCommand.Execute("compare");
+        Assert.NotEmpty(cull.CompareTiles);
+        cull.ShowSharp = cull.ShowRejects = true;
+        Assert.Equal(("", 0, 0), (Shown(), cull.ChosenPhotos.Count, cull.CompareTiles.Count));
     }
 
     [AvaloniaFact]
@@ -213,10 +224,35 @@ public sealed class CullTests : IDisposable
         Assert.False(cull.HandleKey(Key.P, KeyModifiers.Alt));
         Assert.Equal((CullStatus.Reject, true), Saved(db, id["a"]));
 
+        // Through the view: a click on a tile leaves the keys with the culling area, even once the
+        // large view hides the tile, and keys typed into Grouping's fields only edit the field.
+        var window = new Window { Width = 1400, Height = 900, Content = new CullView { DataContext = cull } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var tile = window.GetVisualDescendants().OfType<Button>().First(b => b.DataContext is CullItemViewModel { Id: var t } && t == id["d"]);
+        var centre = tile.TranslatePoint(new Point(tile.Bounds.Width / 2, tile.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+        window.KeyPress(Key.Right, RawInputModifiers.None);
+        Assert.Equal(id["e"], cull.Current!.Id);
+        window.KeyPress(Key.Enter, RawInputModifiers.None);
+        Dispatcher.UIThread.RunJobs();
+        window.KeyPress(Key.Left, RawInputModifiers.None);
+        Assert.Equal((true, id["d"]), (cull.IsLoupe, cull.Current!.Id));
+        window.KeyPress(Key.Escape, RawInputModifiers.None);
+        cull.IsGroupingOpen = true;
+        Dispatcher.UIThread.RunJobs();
+        window.GetVisualDescendants().OfType<TextBox>().First().Focus();
+        var width = cull.ThumbWidth;
+        window.KeyPress(Key.P, RawInputModifiers.None);
+        window.KeyPress(Key.OemMinus, RawInputModifiers.None);
+        Assert.Equal(((CullStatus.None, false), width), (Saved(db, id["d"]), cull.ThumbWidth));
+        window.Close();
+
         // The project opens again on the same photo and layout.
         cull.SetModeCommand.Execute("grid");
         var again = new CullViewModel(_main!.OpenProjectPage!);
-        Assert.Equal((id["b"], CullMode.Grid), (again.Current!.Id, again.Mode));
+        Assert.Equal((id["d"], CullMode.Grid), (again.Current!.Id, again.Mode));
         again.Detach();
     }
 }

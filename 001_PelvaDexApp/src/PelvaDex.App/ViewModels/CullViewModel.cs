@@ -280,6 +280,7 @@ public partial class CullViewModel : ViewModelBase
         foreach (var item in shown) Items.Add(item);
         RefreshLists();
         if (Current is null || !Items.Contains(Current)) Current = Items.FirstOrDefault();
+        if (IsCompare) FillCompare();
     }
 
     // ---- Culling ----
@@ -690,7 +691,8 @@ public partial class CullViewModel : ViewModelBase
 
     private void FillCompare()
     {
-        if (GroupItems is not { } group) return;
+        // With nothing shown (a filter that leaves no photo), nothing is compared, as the grid shows nothing.
+        if (GroupItems is not { } group) { _comparedGroup = null; ChosenPhotos.Clear(); CompareTiles.Clear(); return; }
         if (_comparedGroup != group)
         {
             _comparedGroup = group;

@@ -82,7 +82,8 @@ public partial class CullView : UserControl
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (_vm is not null && _vm.HandleKey(e.Key, e.KeyModifiers))
+        // Keys typed into a field (Grouping's numbers) only edit that field.
+        if (_vm is not null && e.Source is not TextBox && _vm.HandleKey(e.Key, e.KeyModifiers))
         {
             e.Handled = true;
         }
