@@ -71,6 +71,7 @@ public sealed class ShellTests : IDisposable
             Open("Home", vm.ShowHome);
             Open("NewProject", vm.ShowNewProject);
             Open("Settings", vm.ShowSettings);
+            Assert.All(window.GetVisualDescendants().OfType<ScrollViewer>(), s => Assert.Equal(0, s.Offset.Y)); // Settings opens at its top
             Open("License", vm.ShowLicense);
             var project = new ProjectService().Create(Path.Combine(shoots, "Smith Wedding"), "Smith Wedding",
                 ProjectType.Defaults[0], new DateOnly(2026, 12, 5));

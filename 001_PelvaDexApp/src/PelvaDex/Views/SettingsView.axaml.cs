@@ -251,6 +251,7 @@ public partial class SettingsView : UserControl
         var accents = new ListBox
         {
             ItemsPanel = new FuncTemplate<Panel?>(CreateAccentPanel),
+            AutoScrollToSelectedItem = false,
             ItemTemplate = new FuncDataTemplate<AccentChoice>((choice, _) => CreateAccentChip(choice)),
         };
         accents.Classes.Add("chips");
