@@ -91,12 +91,14 @@ public sealed class ShellTests : IDisposable
     [AvaloniaFact]
     public void SettingsSavedOnTheSettingsPageLoadBack()
     {
-        var main = Main();
+        var main = Main(new AppSettings { ShareUsage = true });
+        Core.Telemetry.Usage.Record("session", new { });
         var page = new SettingsViewModel(main)
         {
             BaseFolder = _dir,
             FolderNamePattern = "<yyyy> <Shoot Name>",
             SelectedAccent = SettingsViewModel.AccentChoices[1],
+            ShareUsage = false,
         };
         page.AddTypeCommand.Execute(null);
         page.SelectedType!.Name = "Events";
@@ -109,6 +111,8 @@ public sealed class ShellTests : IDisposable
         Assert.Equal(_dir, loaded.BaseFolder);
         Assert.Equal("<yyyy> <Shoot Name>", loaded.FolderNamePattern);
         Assert.Equal(SettingsViewModel.AccentChoices[1].Hex, loaded.AccentColor);
+        Assert.Equal(false, loaded.ShareUsage);
+        Assert.Empty(Core.Telemetry.Usage.Waiting()); // switching sharing off deletes what waits
         var events = Assert.Single(loaded.ProjectTypes, t => t.Name == "Events");
         Assert.Equal(0.7, events.Thresholds.SharpGreenMin, 6);
         Assert.Equal(ProjectType.Defaults.Select(t => t.Name), loaded.ProjectTypes.Take(ProjectType.Defaults.Count).Select(t => t.Name));

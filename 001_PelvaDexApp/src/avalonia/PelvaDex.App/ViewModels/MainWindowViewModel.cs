@@ -97,6 +97,7 @@ public partial class MainWindowViewModel : ViewModelBase
         Core.Culling.Learning.Enabled = settings.LearnFromChoices;
         OnPropertyChanged(nameof(NeedsAgreement));
         ApplyUsage();
+        if (!ShareUsage) Core.Telemetry.Usage.DiscardWaiting();
     }
 
     // Close the open project first and flush it to disk; otherwise its WAL file
@@ -356,7 +357,6 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             if (UsageLocked || value == (Settings.ShareUsage == true)) return;
             SaveSettings(Settings with { ShareUsage = value });
-            if (!value) Core.Telemetry.Usage.DiscardWaiting();
         }
     }
 
