@@ -73,12 +73,20 @@ namespace PelvaDex.App
 
                 window.AddHandler(
                     InputElement.KeyDownEvent,
-                    (_, _) => PelvaDex.Core.Telemetry.Usage.Active(),
+                    (_, _) =>
+                    {
+                        PelvaDex.Core.Telemetry.Usage.Active();
+                        if (vm.OpenProjectPage is { } open) Usage.Working(open.Project.Info.Id.ToString());
+                    },
                     RoutingStrategies.Tunnel,
                     true);
                 window.AddHandler(
                     InputElement.PointerPressedEvent,
-                    (_, _) => PelvaDex.Core.Telemetry.Usage.Active(),
+                    (_, _) =>
+                    {
+                        PelvaDex.Core.Telemetry.Usage.Active();
+                        if (vm.OpenProjectPage is { } open) Usage.Working(open.Project.Info.Id.ToString());
+                    },
                     RoutingStrategies.Tunnel,
                     true);
 
