@@ -46,6 +46,10 @@ public sealed class ProjectTests : IDisposable
         var created = Assert.Throws<ProjectException>(() => service.Create(taken, "Taken", ProjectType.Defaults[0], new DateOnly(2026, 1, 1)));
         Assert.Contains("already exists", created.Message);
         Assert.Throws<ProjectException>(() => service.Open(taken));
+        var damaged = new ProjectPaths(Path.Combine(_folder, "Damaged"));
+        Directory.CreateDirectory(damaged.Data);
+        File.WriteAllText(damaged.Database, "not a database, but long enough to be read as one's header");
+        Assert.Contains("has a damaged database", Assert.Throws<ProjectException>(() => service.Open(damaged.Root)).Message);
     }
 
     [Fact]

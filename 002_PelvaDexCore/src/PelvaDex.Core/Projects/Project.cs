@@ -40,16 +40,17 @@ public sealed class ProjectService
         var paths = new ProjectPaths(Path.GetFullPath(root));
         if (!ProjectPaths.IsProject(paths.Root))
             throw new ProjectException($"\"{paths.Root}\" isn't a PelvaDex project: it has no {ProjectPaths.DataFolderName} folder with a project database.");
-        var database = new ProjectDatabase(paths.Database);
+        ProjectDatabase? database = null;
         try
         {
+            database = new ProjectDatabase(paths.Database);
             var info = database.GetState(Project.InfoKey) is { } json ? JsonSerializer.Deserialize<ProjectInfo>(json) : null;
             return new Project(info ?? throw new ProjectException($"The project in \"{paths.Root}\" has lost its details."), paths, database);
         }
-        catch (Exception e) when (e is JsonException or ProjectException)
+        catch (Exception e) when (e is JsonException or ProjectException or Microsoft.Data.Sqlite.SqliteException)
         {
-            database.Dispose();
-            throw e as ProjectException ?? new ProjectException($"The project in \"{paths.Root}\" has damaged details.", e);
+            database?.Dispose();
+            throw e as ProjectException ?? new ProjectException($"The project in \"{paths.Root}\" has {(e is JsonException ? "damaged details" : "a damaged database")}.", e);
         }
     }
 
