@@ -113,7 +113,7 @@ public sealed class ApprovalTests : IDisposable
 
         var result = approval.Approve(false, _template, PicksTarget.Lightroom);
 
-        Assert.Equal(new ApprovalResult(1, 2, false), result);
+        Assert.Equal(new ApprovalResult(0, 2, false), result); // c.jpg came back out of _Rejects: no reject moved in
         Assert.Equal("Images/day 2/c.jpg", PathOf("Images/day 2/c.jpg"));
         Assert.Contains(("Images/day 2/c.jpg", "pick"), Manifest());
         Assert.Equal("edited in Lightroom", File.ReadAllText(approval.CatalogPath));
@@ -130,6 +130,23 @@ public sealed class ApprovalTests : IDisposable
         Assert.Equal("Images/day 2/c.jpg", PathOf("Images/day 2/c.jpg"));
         Assert.False(approval.IsApproved);
         Assert.False(File.Exists(_project.Paths.PicksManifest));
+    }
+
+    [Fact]
+    public void ApprovalStoppedMidway_IsNotApproved_AndApprovingAgainFinishes()
+    {
+        Add("Images/e.jpg", CullStatus.Reject);
+        var clash = Path.Combine(Directory.CreateDirectory(_project.Paths.Rejects).FullName, "e.jpg");
+        File.WriteAllText(clash, "another photo of that name");
+        var approval = new ApprovalService(_project);
+
+        Assert.Throws<IOException>(() => approval.Approve(false, "", PicksTarget.Nothing));
+        Assert.Equal("Images/_Rejects/day 2/c.jpg", PathOf("Images/day 2/c.jpg"));
+        Assert.False(approval.IsApproved); // so the page offers Approve again, not Undo
+
+        File.Delete(clash);
+        Assert.Equal(new ApprovalResult(1, 1, false), approval.Approve(false, "", PicksTarget.Nothing));
+        Assert.True(approval.IsApproved);
     }
 
     /// <summary>The Approve page as the program opens it, on a settings file in the temp folder and a

@@ -240,7 +240,7 @@ public partial class ApproveViewModel : ViewModelBase
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ProjectException)
         {
             AppLog.Warn("Approval stopped", ex);
-            ErrorMessage = $"Approval stopped: {ex.Message} Photos already moved stay known to the project; Undo approval moves them back.";
+            ErrorMessage = $"Approval stopped: {ex.Message} Photos already moved stay known to the project; put that right and Approve again to finish.";
         }
         finally
         {

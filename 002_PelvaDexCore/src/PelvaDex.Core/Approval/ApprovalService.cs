@@ -51,7 +51,7 @@ public sealed class ApprovalService(Project project)
         if (copyCatalog && !File.Exists(templateCatalogPath))
             throw new ProjectException($"The template catalog \"{templateCatalogPath}\" wasn't found. Choose it again in Settings.");
 
-        int moved = MoveAll(project.Database.GetCullImages(), i => i.Status == CullStatus.Reject, progress);
+        int moved = MoveAll(project.Database.GetCullImages(), i => i.Status == CullStatus.Reject, progress).In;
 
         var sent = project.Database.GetCullImages()
             .Where(i => i.Status == CullStatus.Pick || includeSimilar && i.Status == CullStatus.Similar)
@@ -80,7 +80,7 @@ public sealed class ApprovalService(Project project)
     /// list. The shoot's catalog stays, with whatever was done in it. Returns how many photos moved.</summary>
     public int Undo(IProgress<double>? progress = null)
     {
-        int moved = MoveAll(project.Database.GetCullImages(), _ => false, progress);
+        int moved = MoveAll(project.Database.GetCullImages(), _ => false, progress).Out;
         if (File.Exists(project.Paths.PicksManifest)) File.Delete(project.Paths.PicksManifest);
         project.Database.SetState(ApprovedKey, null);
         return moved;
@@ -98,12 +98,13 @@ public sealed class ApprovalService(Project project)
             .ToList();
 
     /// <summary>Puts each photo where its colour says: in <c>Images/_Rejects</c> when <paramref name="inRejects"/>
-    /// holds, else back in <c>Images</c> at the same place, keeping the database's path in step.</summary>
-    private int MoveAll(IReadOnlyList<CullImage> images, Func<CullImage, bool> inRejects, IProgress<double>? progress)
+    /// holds, else back in <c>Images</c> at the same place, keeping the database's path in step. Returns how
+    /// many photos moved in and how many moved out.</summary>
+    private (int In, int Out) MoveAll(IReadOnlyList<CullImage> images, Func<CullImage, bool> inRejects, IProgress<double>? progress)
     {
         const string imagesPrefix = "Images/";
         const string rejectsPrefix = imagesPrefix + RejectsFolderName + "/";
-        int moved = 0;
+        int movedIn = 0, movedOut = 0;
         for (int n = 0; n < images.Count; n++)
         {
             progress?.Report(100.0 * n / images.Count);
@@ -120,7 +121,7 @@ public sealed class ApprovalService(Project project)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(to)!);
                 File.Move(from, to);
-                moved++;
+                if (isRejected) movedOut++; else movedIn++;
             }
             else if (!File.Exists(to))
             {
@@ -130,7 +131,7 @@ public sealed class ApprovalService(Project project)
             project.Database.SetRelativePath(image.Id, target);
         }
         progress?.Report(100);
-        return moved;
+        return (movedIn, movedOut);
     }
 
     private string FullPath(string relativePath) =>
