@@ -71,22 +71,21 @@ namespace PelvaDex.App
                     _ = Task.Run(vm.SendUsageAsync).Wait(TimeSpan.FromSeconds(3));
                 };
 
+                // The person is at work: the app is in use and, with a shoot open, that shoot is being culled.
+                void AtWork()
+                {
+                    Usage.Active();
+                    if (vm.OpenProjectPage is { } open) Usage.Working(open.Project.Info.Id.ToString());
+                }
+
                 window.AddHandler(
                     InputElement.KeyDownEvent,
-                    (_, _) =>
-                    {
-                        PelvaDex.Core.Telemetry.Usage.Active();
-                        if (vm.OpenProjectPage is { } open) Usage.Working(open.Project.Info.Id.ToString());
-                    },
+                    (_, _) => AtWork(),
                     RoutingStrategies.Tunnel,
                     true);
                 window.AddHandler(
                     InputElement.PointerPressedEvent,
-                    (_, _) =>
-                    {
-                        PelvaDex.Core.Telemetry.Usage.Active();
-                        if (vm.OpenProjectPage is { } open) Usage.Working(open.Project.Info.Id.ToString());
-                    },
+                    (_, _) => AtWork(),
                     RoutingStrategies.Tunnel,
                     true);
 
