@@ -77,9 +77,9 @@ public sealed class LearningTests : IDisposable
             Photo(9, 4, status: CullStatus.Pick),
         ];
         var stats = CullStats.From("Wedding", images, _ => 1, keyPeopleChosen: false);
-        Assert.Equal([GroupOutcome.Kept, GroupOutcome.Swapped, GroupOutcome.Extended, GroupOutcome.Added, GroupOutcome.PickedWithoutSuggestion],
+        Assert.Equal([GroupOutcome.Kept, GroupOutcome.Swapped, GroupOutcome.Extended, GroupOutcome.NoPick, GroupOutcome.PickedWithoutSuggestion],
             stats.GroupDetails.Select(g => g.Outcome));
-        Assert.Equal((4, 1, 1, 0.25), (stats.Groups, stats.SingleShots, stats.AutoPicksKept, stats.Agreement!.Value));
+        Assert.Equal((4, 1, 1, 1, 0.25), (stats.Groups, stats.SingleShots, stats.AutoPicksKept, stats.PicksAdded, stats.Agreement!.Value));
 
         Assert.Equal("faces-sharp · sharpest-in-group · key-eyes-closed · key-mostly-sharp · anna-sharp",
             CullStats.ReasonCodes("faces sharp · sharpest in group (87) · Bride's eyes closed · Groom mostly sharp · Anna 2 sharp"));

@@ -99,6 +99,7 @@ public sealed class ShellTests : IDisposable
             FolderNamePattern = "<yyyy> <Shoot Name>",
             SelectedAccent = SettingsViewModel.AccentChoices[1],
             ShareUsage = false,
+            LightroomExePath = Directory.CreateDirectory(Path.Combine(_dir, "Adobe Lightroom Classic.app")).FullName,
         };
         page.AddTypeCommand.Execute(null);
         page.SelectedType!.Name = "Events";
@@ -112,6 +113,7 @@ public sealed class ShellTests : IDisposable
         Assert.Equal("<yyyy> <Shoot Name>", loaded.FolderNamePattern);
         Assert.Equal(SettingsViewModel.AccentChoices[1].Hex, loaded.AccentColor);
         Assert.Equal(false, loaded.ShareUsage);
+        Assert.EndsWith("Adobe Lightroom Classic.app", loaded.LightroomExePath); // a Mac's Lightroom is a folder
         Assert.Empty(Core.Telemetry.Usage.Waiting()); // switching sharing off deletes what waits
         var events = Assert.Single(loaded.ProjectTypes, t => t.Name == "Events");
         Assert.Equal(0.7, events.Thresholds.SharpGreenMin, 6);

@@ -359,7 +359,8 @@ public partial class SettingsViewModel : ViewModelBase
         {
             problems.Add($"The template catalog \"{candidate.TemplateCatalogPath}\" doesn't exist.");
         }
-        if (candidate.LightroomExePath != "" && !File.Exists(candidate.LightroomExePath))
+        // On the Mac Lightroom is an .app bundle, which is a folder.
+        if (candidate.LightroomExePath != "" && !File.Exists(candidate.LightroomExePath) && !Directory.Exists(candidate.LightroomExePath))
         {
             problems.Add($"Lightroom wasn't found at \"{candidate.LightroomExePath}\".");
         }

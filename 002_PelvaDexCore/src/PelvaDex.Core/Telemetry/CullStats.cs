@@ -35,7 +35,7 @@ public static class CullStats
             List<CullImage> picked = group.Where(i => i.Status == CullStatus.Pick).ToList();
             List<int> pickedRanks = picked.Select(p => ranked.FindIndex(r => r.Id == p.Id) + 1).Order().ToList();
             GroupOutcome outcome = picked.Count == 0
-                ? GroupOutcome.Added
+                ? GroupOutcome.NoPick
                 : suggested.Count == 0
                     ? GroupOutcome.PickedWithoutSuggestion
                     : !picked.Any(p => suggested.Contains(p.Id))
