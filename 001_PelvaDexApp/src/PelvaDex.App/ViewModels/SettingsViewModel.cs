@@ -359,8 +359,7 @@ public partial class SettingsViewModel : ViewModelBase
         {
             problems.Add($"The template catalog \"{candidate.TemplateCatalogPath}\" doesn't exist.");
         }
-        // On the Mac Lightroom is an .app bundle, which is a folder.
-        if (candidate.LightroomExePath != "" && !File.Exists(candidate.LightroomExePath) && !Directory.Exists(candidate.LightroomExePath))
+        if (candidate.LightroomExePath != "" && !new LightroomClassic(candidate.LightroomExePath).IsAvailable)
         {
             problems.Add($"Lightroom wasn't found at \"{candidate.LightroomExePath}\".");
         }
