@@ -1,19 +1,8 @@
-#pragma warning disable 1591
-
 namespace PelvaDex.App
 {
-    using System;
     using Avalonia;
-    using Avalonia.Controls;
-    using Avalonia.Controls.Primitives;
-    using Avalonia.Data;
     using Avalonia.Input;
     using Avalonia.Markup.Xaml;
-    using Avalonia.Markup.Xaml.MarkupExtensions;
-    using Avalonia.Markup.Xaml.Styling;
-    using Avalonia.Media;
-    using Avalonia.Media.Imaging;
-    using Avalonia.Media.Transformation;
     using PelvaDex.App.Views;
     using PelvaDex.Core.Settings;
     using PelvaDex.App.ViewModels;
@@ -23,12 +12,11 @@ namespace PelvaDex.App
     using PelvaDex.Core.Diagnostics;
     using Avalonia.Interactivity;
     using PelvaDex.Core.Telemetry;
-    using System.Threading.Tasks;
 
     /// <summary>
     /// App's XAML view by avalonia.
     /// </summary>
-    public class App : Avalonia.Application
+    public class App : Application
     {
         /// <inheritdoc/>
         public override void Initialize()
@@ -39,17 +27,15 @@ namespace PelvaDex.App
         /// <inheritdoc/>
         public override void OnFrameworkInitializationCompleted()
         {
-            if (base.ApplicationLifetime is
+            if (ApplicationLifetime is
             Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
             {
                 MainWindow window = new();
 
-                DialogService dialogs = new(() => window);
-
                 MainWindowViewModel vm = new(
                     new SettingsStore(),
                     new ProjectService(),
-                    dialogs);
+                    new DialogService(() => window));
 
                 window.DataContext = vm;
                 AccentPalette.Apply(vm.Settings.AccentColor);
@@ -98,7 +84,7 @@ namespace PelvaDex.App
 
                 if (OperatingSystem.IsMacOS())
                 {
-                    Services.MacMenu.Attach(this, window, vm);
+                    MacMenu.Attach(this, window, vm);
                 }
 
                 desktop.MainWindow = window;

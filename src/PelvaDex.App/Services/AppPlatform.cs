@@ -9,7 +9,7 @@ namespace PelvaDex.App.Services;
 public static class AppPlatform
 {
     /// <summary>True on macOS; settable so the other platform's layout can be used.</summary>
-    public static bool IsMac { get; set; } = System.OperatingSystem.IsMacOS();
+    public static bool IsMac { get; set; } = OperatingSystem.IsMacOS();
 
     /// <summary>The modifier key for command shortcuts.</summary>
     public static KeyModifiers CommandModifier => IsMac ? KeyModifiers.Meta : KeyModifiers.Control;

@@ -66,6 +66,6 @@ public sealed class DialogService(Func<TopLevel?> topLevel) : IDialogService
 
     /// <summary>The folder a picker starts in, when the path is given and exists.</summary>
     static async Task<IStorageFolder?> TryGetFolder(IStorageProvider storage, string? path) =>
-        string.IsNullOrWhiteSpace(path) || !System.IO.Directory.Exists(path) ? null
+        string.IsNullOrWhiteSpace(path) || !Directory.Exists(path) ? null
             : await storage.TryGetFolderFromPathAsync(path);
 }

@@ -21,7 +21,7 @@ public static class ImageLoader
             {
                 using var stream = File.OpenRead(path!);
                 return decodeWidth is int w
-                    ? Bitmap.DecodeToWidth(stream, w, global::Avalonia.Media.Imaging.BitmapInterpolationMode.MediumQuality)
+                    ? Bitmap.DecodeToWidth(stream, w, BitmapInterpolationMode.MediumQuality)
                     : new Bitmap(stream);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)

@@ -11,7 +11,7 @@ namespace PelvaDex.App.Theme;
 /// <summary>One of the preset accent colours.</summary>
 public sealed record AccentChoice(string Name, string Hex)
 {
-    public IBrush Brush { get; } = new SolidColorBrush(Avalonia.Media.Color.Parse(Hex));
+    public IBrush Brush { get; } = new SolidColorBrush(Color.Parse(Hex));
 }
 
 /// <summary>Preset accents for the whole app: buttons, text fields and the theme's own accent.</summary>
@@ -22,7 +22,7 @@ public static class AccentPalette
 
     public static IReadOnlyList<AccentChoice> Choices { get; } =
     [
-        new("PelvaDex red", "#D64545"),
+        new("PelvaDex red", DefaultHex),
         new("Teal", "#0EA58E"),
         new("Indigo", "#6366F1"),
         new("Violet", "#8B5CF6"),
@@ -34,7 +34,7 @@ public static class AccentPalette
 
     /// <summary>The choice whose hex matches (case-insensitively), or the default when it is not one.</summary>
     public static AccentChoice Find(string hex) =>
-        Choices.FirstOrDefault(c => string.Equals(c.Hex, hex, System.StringComparison.OrdinalIgnoreCase))
+        Choices.FirstOrDefault(c => string.Equals(c.Hex, hex, StringComparison.OrdinalIgnoreCase))
         ?? Choices[0];
 
     /// <summary>Point the app's accent resources at this colour: the ones styles read and the ones
@@ -43,66 +43,66 @@ public static class AccentPalette
     /// near-black graphite.</summary>
     public static void Apply(string hex)
     {
-        var app = global::Avalonia.Application.Current;
+        var app = Application.Current;
         if (app == null) return;
-        var choice = Avalonia.Media.Color.Parse(Find(hex).Hex);
+        var choice = Color.Parse(Find(hex).Hex);
         var disabled = Mix(Background, choice, 0.22);
-        var on = Contrast(Avalonia.Media.Colors.White, choice) >= 3.5 ? Avalonia.Media.Colors.White : Avalonia.Media.Color.Parse("#111418");
+        var on = Contrast(Colors.White, choice) >= 3.5 ? Colors.White : Color.Parse("#111418");
         Set(app, "CcAccent", choice);
         Set(app, "CcOnAccent", on);
-        Set(app, "CcAccentHover", Mix(choice, Avalonia.Media.Colors.White, 0.14));
-        Set(app, "CcAccentPressed", Mix(choice, Avalonia.Media.Colors.Black, 0.22));
-        Set(app, "CcAccentText", Mix(choice, Avalonia.Media.Colors.White, 0.45));
+        Set(app, "CcAccentHover", Mix(choice, Colors.White, 0.14));
+        Set(app, "CcAccentPressed", Mix(choice, Colors.Black, 0.22));
+        Set(app, "CcAccentText", Mix(choice, Colors.White, 0.45));
         Set(app, "CcAccentSoft", WithAlpha(choice, 36));
         Set(app, "CcAccentSoftHover", WithAlpha(choice, 53));
         Set(app, "CcAccentBorder", WithAlpha(choice, 85));
         Set(app, "AccentButtonBackground", choice);
-        Set(app, "AccentButtonBackgroundPointerOver", Mix(choice, Avalonia.Media.Colors.White, 0.14));
-        Set(app, "AccentButtonBackgroundPressed", Mix(choice, Avalonia.Media.Colors.Black, 0.22));
+        Set(app, "AccentButtonBackgroundPointerOver", Mix(choice, Colors.White, 0.14));
+        Set(app, "AccentButtonBackgroundPressed", Mix(choice, Colors.Black, 0.22));
         Set(app, "AccentButtonBackgroundDisabled", disabled);
         foreach (var key in new[] { "AccentButtonForeground", "AccentButtonForegroundPointerOver",
                                     "AccentButtonForegroundPressed" })
             Set(app, key, on);
-        Set(app, "AccentButtonForegroundDisabled", Mix(disabled, Avalonia.Media.Colors.White, 0.45));
+        Set(app, "AccentButtonForegroundDisabled", Mix(disabled, Colors.White, 0.45));
         Set(app, "TextControlBorderBrushFocused", choice);
         Set(app, "TextControlSelectionHighlightColor", WithAlpha(choice, 0x80));
         foreach (var style in app.Styles.OfType<FluentTheme>())
-            if (style.Palettes.TryGetValue(Avalonia.Styling.ThemeVariant.Dark, out var palette))
+            if (style.Palettes.TryGetValue(ThemeVariant.Dark, out var palette))
                 palette.Accent = choice;
     }
 
     /// <summary>Overwrite a named application brush's colour, when the resource is a solid brush.</summary>
-    static void Set(global::Avalonia.Application app, string key, Avalonia.Media.Color color)
+    static void Set(Application app, string key, Color color)
     {
         if (app.TryFindResource(key, out var value) && value is SolidColorBrush brush)
             brush.Color = color;
     }
 
-    static Avalonia.Media.Color Mix(Avalonia.Media.Color a, Avalonia.Media.Color b, double t) =>
-        Avalonia.Media.Color.FromArgb(255,
-            (byte)System.Math.Round(a.R + (b.R - a.R) * t),
-            (byte)System.Math.Round(a.G + (b.G - a.G) * t),
-            (byte)System.Math.Round(a.B + (b.B - a.B) * t));
+    static Color Mix(Color a, Color b, double t) =>
+        Color.FromArgb(255,
+            (byte)Math.Round(a.R + (b.R - a.R) * t),
+            (byte)Math.Round(a.G + (b.G - a.G) * t),
+            (byte)Math.Round(a.B + (b.B - a.B) * t));
 
-    static Avalonia.Media.Color WithAlpha(Avalonia.Media.Color c, byte alpha) =>
-        Avalonia.Media.Color.FromArgb(alpha, c.R, c.G, c.B);
+    static Color WithAlpha(Color c, byte alpha) =>
+        Color.FromArgb(alpha, c.R, c.G, c.B);
 
     /// <summary>The graphite the app sits on; the disabled accent fill is mixed from it.</summary>
-    static readonly Avalonia.Media.Color Background = Avalonia.Media.Color.Parse("#0E1014");
+    static readonly Color Background = Color.Parse("#0E1014");
 
     /// <summary>The WCAG contrast ratio between two colours, from their relative luminance.</summary>
-    static double Contrast(Avalonia.Media.Color a, Avalonia.Media.Color b)
+    static double Contrast(Color a, Color b)
     {
-        static double Luminance(Avalonia.Media.Color c)
+        static double Luminance(Color c)
         {
             static double Channel(byte v)
             {
                 var srgb = v / 255.0;
-                return srgb <= 0.03928 ? srgb / 12.92 : System.Math.Pow((srgb + 0.055) / 1.055, 2.4);
+                return srgb <= 0.03928 ? srgb / 12.92 : Math.Pow((srgb + 0.055) / 1.055, 2.4);
             }
             return 0.2126 * Channel(c.R) + 0.7152 * Channel(c.G) + 0.0722 * Channel(c.B);
         }
         var (l1, l2) = (Luminance(a), Luminance(b));
-        return (System.Math.Max(l1, l2) + 0.05) / (System.Math.Min(l1, l2) + 0.05);
+        return (Math.Max(l1, l2) + 0.05) / (Math.Min(l1, l2) + 0.05);
     }
 }

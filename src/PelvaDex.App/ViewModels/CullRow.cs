@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace PelvaDex.App.ViewModels;
 

@@ -56,7 +56,7 @@ public partial class MainWindowViewModel : ViewModelBase
             Core.Platform.DesktopShell.OpenFolder(Core.Diagnostics.AppLog.Folder);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-                                        or System.ComponentModel.Win32Exception)
+                                        or Win32Exception)
         {
             Core.Diagnostics.AppLog.Warn("Couldn't open the log folder", ex);
         }
@@ -149,7 +149,7 @@ public partial class MainWindowViewModel : ViewModelBase
         else ShowHome();
     }
 
-    public void ShowProject(Core.Projects.Project project)
+    public void ShowProject(Project project)
     {
         CloseProject();
         // Remember where they got to, so the project opens where it was left.

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
 using PelvaDex.Core.Ingest;
-using PelvaDex.Core.Imaging;
 using PelvaDex.Core.Projects;
 using PelvaDex.Core.Settings;
 using PelvaDex.Core.Telemetry;

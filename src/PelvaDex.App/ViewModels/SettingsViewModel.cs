@@ -4,15 +4,12 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Avalonia.Controls;
-using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelvaDex.App.Services;
 using PelvaDex.App.Theme;
 using PelvaDex.Core.Approval;
 using PelvaDex.Core.Culling;
-using PelvaDex.Core.Projects;
 using PelvaDex.Core.Settings;
 
 namespace PelvaDex.App.ViewModels;
@@ -123,7 +120,7 @@ public partial class SettingsViewModel : ViewModelBase
             .ToList();
         LearnedText = parts.Count == 0
             ? "Nothing learned yet. It starts with the next shoot you approve."
-            : string.Join(System.Environment.NewLine, parts);
+            : string.Join(Environment.NewLine, parts);
     }
 
     [RelayCommand(CanExecute = nameof(HasLearned))]

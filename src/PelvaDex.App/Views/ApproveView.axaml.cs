@@ -1,10 +1,4 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
-using PelvaDex.App.Services;
-using CommunityToolkit.Mvvm.Messaging;
 
 namespace PelvaDex.App.Views;
 

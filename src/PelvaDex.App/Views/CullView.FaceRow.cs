@@ -1,6 +1,4 @@
-#pragma warning disable CS1591, CS0169, CS0414, CS0649
 using System;
-using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
@@ -8,18 +6,12 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
 using Avalonia.Media.Immutable;
-using Avalonia.Platform;
-using Avalonia.Styling;
 using PelvaDex.App.Controls;
 using PelvaDex.App.ViewModels;
-using PelvaDex.Core;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 namespace PelvaDex.App.Views
 {
-    public partial class CullView : Avalonia.Controls.UserControl
+    public partial class CullView : UserControl
     {
         private static readonly IBrush BadgeInk = new ImmutableSolidColorBrush(0xFF0E1014);
 

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         Opened += (_, _) => _tourDelay.Start();
     }
 
-    protected override void OnDataContextChanged(System.EventArgs e)
+    protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
         if (_vm != null) _vm.PropertyChanged -= OnVmChanged;

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 using PelvaDex.Core.Diagnostics;
 using PelvaDex.Core.Faces;

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using PelvaDex.Core.Diagnostics;
 using SkiaSharp;
 
