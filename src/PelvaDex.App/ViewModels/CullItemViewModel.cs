@@ -151,8 +151,8 @@ public partial class CullItemViewModel : ViewModelBase
     } + (FaceSummary.EyesClosed ? " · eyes closed" : "");
 
     public double CanvasHeight => Image.Width is { } width && Image.Height is { } height && width > 0 && height > 0
-        ? 1000.0 * height / width
-        : 1000.0 * 2 / 3;
+        ? FaceViewModel.CanvasWidth * height / width
+        : FaceViewModel.CanvasWidth * 2 / 3;
 
     internal void SetFaces(IReadOnlyList<FaceResult> faces, ProjectThresholds thresholds)
     {

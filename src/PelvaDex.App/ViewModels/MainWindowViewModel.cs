@@ -274,9 +274,9 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (!AutoTours || IsTouring || NeedsAgreement || NeedsUsageAnswer) return;
 
-        if (!Settings.SeenTours.Contains("welcome"))
+        if (!Settings.SeenTours.Contains(Tours.WelcomeId))
         {
-            StartTour("welcome", Tours.Welcome);
+            StartTour(Tours.WelcomeId, Tours.Welcome);
             return;
         }
 
@@ -289,7 +289,7 @@ public partial class MainWindowViewModel : ViewModelBase
     private void ShowScreenTour()
     {
         if (Tours.For(CurrentPage) is var (id, steps)) StartTour(id, steps);
-        else StartTour("welcome", Tours.Welcome);
+        else StartTour(Tours.WelcomeId, Tours.Welcome);
     }
 
     public void StartTour(string id, IReadOnlyList<TourStep> steps)
@@ -326,7 +326,7 @@ public partial class MainWindowViewModel : ViewModelBase
         _tourId = null;
         // The welcome walkthrough covers the first launch; only single-screen
         // helpers may chain after it.
-        if (endedId == "welcome") ShowTourIfNew();
+        if (endedId == Tours.WelcomeId) ShowTourIfNew();
     }
 
     private void MarkTourSeen(string id)

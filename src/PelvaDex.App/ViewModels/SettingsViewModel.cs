@@ -116,7 +116,7 @@ public partial class SettingsViewModel : ViewModelBase
         var parts = Learning.Summaries()
             .Select(s => $"{s.ProjectType}: {s.Groups:N0} group{(s.Groups == 1 ? "" : "s")} "
                        + $"from {s.Shoots:N0} shoot{(s.Shoots == 1 ? "" : "s")}"
-                       + (s.InUse ? " · in use" : $" · starts after {10}"))
+                       + (s.InUse ? " · in use" : $" · starts after {Learning.MinGroups}"))
             .ToList();
         LearnedText = parts.Count == 0
             ? "Nothing learned yet. It starts with the next shoot you approve."
@@ -335,7 +335,7 @@ public partial class SettingsViewModel : ViewModelBase
             SendSimilarToLightroom = SimilarChoice switch { 1 => true, 2 => false, _ => null },
             OpenPicksIn = _targets[Math.Clamp(OpenPicksChoice, 0, _targets.Length - 1)],
             InferenceDevice = InferenceDevice,
-            AccentColor = SelectedAccent.Hex == "#D64545" ? null : SelectedAccent.Hex,
+            AccentColor = SelectedAccent.Hex == AccentPalette.DefaultHex ? null : SelectedAccent.Hex,
             AdvanceAfterMark = AdvanceAfterMark,
             LearnFromChoices = LearnFromChoices,
             // The tester licence's agreement makes sharing this a condition of

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 
 namespace PelvaDex.App.Views
 {
@@ -66,7 +65,7 @@ namespace PelvaDex.App.Views
                                         [!TextBlock.TextProperty] = new Binding("Role"),
                                         FontSize = 12.5d,
                                         FontWeight = FontWeight.SemiBold,
-                                        Foreground = new ImmutableSolidColorBrush(0xFF0E1014u)
+                                        Foreground = BadgeInk
                                     }
                                 }
                             }

@@ -5,7 +5,6 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 using PelvaDex.App.Controls;
 using PelvaDex.App.ViewModels;
 
@@ -81,7 +80,7 @@ public partial class CullView : UserControl
         check.Width = 11;
         check.Height = 11;
         check.StrokeWidth = 3;
-        check.Foreground = new ImmutableSolidColorBrush(0xFF0E1014);
+        check.Foreground = BadgeInk;
 
         var caption = new TextBlock();
         content.Children.Add(caption);

@@ -100,7 +100,7 @@ public static class People
             FaceRecognizer.Normalise(Centre);
             Photos.Add(imageId);
             double score = Math.Min(face.SizeOnPreview, 400) / 400.0
-                         + (face.EyeOpenness is >= 0.09 ? 0.5 : 0)
+                         + (face.EyeOpenness is >= FaceScoring.EyesClosedBelow ? 0.5 : 0)
                          + (face.Sharpness ?? 0) * 0.5
                          + (face.SizeOnPreview >= ShowableSize ? 1 : 0);
             if (_best == null || score > _best.Value.Score) _best = (imageId, face, score);

@@ -276,7 +276,7 @@ public static class Usage
     }
 
     /// <summary>Sends what's waiting; returns how many were sent. Safe to call often and from anywhere.</summary>
-    public static async Task<int> SendAsync(HttpClient http, string endpoint = "https://telemetry.example/api/pelvadex/telemetry", CancellationToken cancel = default)
+    public static async Task<int> SendAsync(HttpClient http, string endpoint = Endpoint, CancellationToken cancel = default)
     {
         if (!Enabled || Describe is null) return 0;
         var sent = 0;
