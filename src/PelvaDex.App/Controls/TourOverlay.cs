@@ -40,11 +40,11 @@ public class TourOverlay : Panel
         var body = new TextBlock { Classes = { "muted" }, TextWrapping = TextWrapping.Wrap };
         body.Bind(TextBlock.TextProperty, new Binding(nameof(TourStep.Body)));
 
-        var skip = Command("Skip tour", nameof(MainWindowViewModel.EndTourCommand), "ghost");
+        var skip = CommandButton("Skip tour", nameof(MainWindowViewModel.EndTourCommand), "ghost");
         skip.Bind(IsVisibleProperty, new Binding("!" + nameof(MainWindowViewModel.IsLastTourStep)));
-        var back = Command("Back", nameof(MainWindowViewModel.PreviousTourStepCommand));
+        var back = CommandButton("Back", nameof(MainWindowViewModel.PreviousTourStepCommand));
         back.Bind(IsVisibleProperty, new Binding("!" + nameof(MainWindowViewModel.IsFirstTourStep)));
-        var next = Command(null, nameof(MainWindowViewModel.NextTourStepCommand), "accent");
+        var next = CommandButton(null, nameof(MainWindowViewModel.NextTourStepCommand), "accent");
         next.Bind(ContentControl.ContentProperty, new Binding(nameof(MainWindowViewModel.TourNextText)));
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right };
@@ -65,11 +65,11 @@ public class TourOverlay : Panel
         };
     }
 
-    private static Button Command(string? text, string command, string? style = null)
+    private static Button CommandButton(string? text, string commandPath, string? style = null)
     {
         var button = new Button { Content = text };
         if (style is not null) button.Classes.Add(style);
-        button.Bind(Button.CommandProperty, new Binding(command));
+        button.Bind(Button.CommandProperty, new Binding(commandPath));
         return button;
     }
 

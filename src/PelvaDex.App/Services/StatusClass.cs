@@ -4,5 +4,5 @@ namespace PelvaDex.App.Services;
 public static class StatusClass
 {
     /// <summary>Set on the entry whose status the photo has now.</summary>
-    public const string Pseudo = "current";
+    public const string Current = "current";
 }

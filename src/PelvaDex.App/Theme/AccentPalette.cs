@@ -45,30 +45,30 @@ public static class AccentPalette
     {
         var app = Application.Current;
         if (app == null) return;
-        var choice = Color.Parse(Find(hex).Hex);
-        var disabled = Mix(Background, choice, 0.22);
-        var on = Contrast(Colors.White, choice) >= 3.5 ? Colors.White : Color.Parse("#111418");
-        Set(app, "CcAccent", choice);
+        var accent = Color.Parse(Find(hex).Hex);
+        var disabled = Mix(Background, accent, 0.22);
+        var on = Contrast(Colors.White, accent) >= 3.5 ? Colors.White : Color.Parse("#111418");
+        Set(app, "CcAccent", accent);
         Set(app, "CcOnAccent", on);
-        Set(app, "CcAccentHover", Mix(choice, Colors.White, 0.14));
-        Set(app, "CcAccentPressed", Mix(choice, Colors.Black, 0.22));
-        Set(app, "CcAccentText", Mix(choice, Colors.White, 0.45));
-        Set(app, "CcAccentSoft", WithAlpha(choice, 36));
-        Set(app, "CcAccentSoftHover", WithAlpha(choice, 53));
-        Set(app, "CcAccentBorder", WithAlpha(choice, 85));
-        Set(app, "AccentButtonBackground", choice);
-        Set(app, "AccentButtonBackgroundPointerOver", Mix(choice, Colors.White, 0.14));
-        Set(app, "AccentButtonBackgroundPressed", Mix(choice, Colors.Black, 0.22));
+        Set(app, "CcAccentHover", Mix(accent, Colors.White, 0.14));
+        Set(app, "CcAccentPressed", Mix(accent, Colors.Black, 0.22));
+        Set(app, "CcAccentText", Mix(accent, Colors.White, 0.45));
+        Set(app, "CcAccentSoft", WithAlpha(accent, 36));
+        Set(app, "CcAccentSoftHover", WithAlpha(accent, 53));
+        Set(app, "CcAccentBorder", WithAlpha(accent, 85));
+        Set(app, "AccentButtonBackground", accent);
+        Set(app, "AccentButtonBackgroundPointerOver", Mix(accent, Colors.White, 0.14));
+        Set(app, "AccentButtonBackgroundPressed", Mix(accent, Colors.Black, 0.22));
         Set(app, "AccentButtonBackgroundDisabled", disabled);
         foreach (var key in new[] { "AccentButtonForeground", "AccentButtonForegroundPointerOver",
                                     "AccentButtonForegroundPressed" })
             Set(app, key, on);
         Set(app, "AccentButtonForegroundDisabled", Mix(disabled, Colors.White, 0.45));
-        Set(app, "TextControlBorderBrushFocused", choice);
-        Set(app, "TextControlSelectionHighlightColor", WithAlpha(choice, 0x80));
-        foreach (var style in app.Styles.OfType<FluentTheme>())
-            if (style.Palettes.TryGetValue(ThemeVariant.Dark, out var palette))
-                palette.Accent = choice;
+        Set(app, "TextControlBorderBrushFocused", accent);
+        Set(app, "TextControlSelectionHighlightColor", WithAlpha(accent, 0x80));
+        foreach (var theme in app.Styles.OfType<FluentTheme>())
+            if (theme.Palettes.TryGetValue(ThemeVariant.Dark, out var palette))
+                palette.Accent = accent;
     }
 
     /// <summary>Overwrite a named application brush's colour, when the resource is a solid brush.</summary>

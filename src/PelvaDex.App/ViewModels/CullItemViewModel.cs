@@ -37,10 +37,10 @@ public partial class CullItemViewModel : ViewModelBase
     public string FileName => Image.FileName;
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsPick), nameof(IsSimilar), nameof(IsRejected),
-        nameof(HasStatus), nameof(PickLabel), nameof(IsAuto), nameof(IsMine), nameof(BadgeIconBrush))]
+        nameof(HasStatus), nameof(StatusLabel), nameof(IsAuto), nameof(IsMine), nameof(BadgeIconBrush))]
     public partial CullStatus Status { get; set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(PickLabel), nameof(IsAuto), nameof(IsMine), nameof(BadgeIconBrush))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusLabel), nameof(IsAuto), nameof(IsMine), nameof(BadgeIconBrush))]
     public partial bool IsConfirmed { get; set; }
 
     public IBrush BadgeIconBrush => Converters.BadgeIconBrush(Status, IsMine);
@@ -57,7 +57,7 @@ public partial class CullItemViewModel : ViewModelBase
     public string SuggestScoreText => Image.SuggestScore is { } s ? $"{s * 100:0}" : "";
     public bool HasSuggestReason => !string.IsNullOrEmpty(Image.SuggestReason);
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(PickLabel))]
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusLabel))]
     public partial bool Viewed { get; set; }
 
     [ObservableProperty] public partial bool IsCurrent { get; set; }
@@ -68,7 +68,7 @@ public partial class CullItemViewModel : ViewModelBase
     public bool PreviewFailed => PreviewState == PreviewState.Failed;
     public bool IsPreviewPending => PreviewState == PreviewState.Pending;
 
-    public string PickLabel => Status switch
+    public string StatusLabel => Status switch
     {
         CullStatus.Pick => IsConfirmed ? "Pick" : "Auto pick",
         CullStatus.Similar => IsConfirmed ? "Similar" : "Auto similar",

@@ -21,7 +21,7 @@ public sealed class CullGroup(int number, IReadOnlyList<CullItemViewModel> items
 {
     public IReadOnlyList<CullItemViewModel> Items { get; } = items;
     public string Header => $"Group {number}";
-    public string Position => (Items.Count == 1 ? "1 photo" : $"{Items.Count} photos")
+    public string Summary => (Items.Count == 1 ? "1 photo" : $"{Items.Count} photos")
         + (Items[0].Image.CaptureTime is { } time ? $" · {time:HH:mm:ss}" : "");
 }
 
@@ -584,7 +584,7 @@ public partial class CullViewModel : ViewModelBase
     /// <summary>The project's two roles: the bride and groom at a wedding, a main and a second person otherwise.</summary>
     public string FirstRole { get; }
     public string SecondRole { get; }
-    public string ActiveRoleLabel => "Name this person";
+    public string NamePersonLabel => "Name this person";
     public string RoleLabel(string role) => $"This is the {role.ToLowerInvariant()}";
 
     /// <summary>The name already given to the first role, to offer again.</summary>

@@ -239,11 +239,11 @@ public partial class SettingsViewModel : ViewModelBase
             string? seed = string.IsNullOrWhiteSpace(LightroomExePath)
                 ? "/Applications"
                 : Path.GetDirectoryName(LightroomExePath.TrimEnd('/'));
-            string? version = await _main.Dialogs.PickFileAsync(
+            string? bundle = await _main.Dialogs.PickFileAsync(
                 "Find Adobe Lightroom Classic", "Lightroom Classic", ["*.app"], seed);
-            if (version is not null)
+            if (bundle is not null)
             {
-                LightroomExePath = version.TrimEnd('/');
+                LightroomExePath = bundle.TrimEnd('/');
             }
             return;
         }
@@ -277,9 +277,9 @@ public partial class SettingsViewModel : ViewModelBase
         SelectedType = type;
     }
 
-    private bool HasSelectedType => SelectedType is not null && ProjectTypes.Count > 1;
+    private bool CanRemoveType => SelectedType is not null && ProjectTypes.Count > 1;
 
-    [RelayCommand(CanExecute = nameof(HasSelectedType))]
+    [RelayCommand(CanExecute = nameof(CanRemoveType))]
     private void RemoveType()
     {
         if (SelectedType is null)

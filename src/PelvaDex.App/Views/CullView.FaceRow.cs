@@ -15,7 +15,7 @@ namespace PelvaDex.App.Views
     {
         private static readonly IBrush BadgeInk = new ImmutableSolidColorBrush(0xFF0E1014);
 
-        /// <summary>Builds one face row: thumbnail, name, detail line, role badge and eyes note.</summary>
+        /// <summary>Builds one face row: thumbnail, focus band, detail line, role badge and eyes note.</summary>
         private Control BuildFaceRow()
         {
             var button = new Button
@@ -85,11 +85,11 @@ namespace PelvaDex.App.Views
             bandDot.Bind(Shape.FillProperty, new Binding("Band") { Converter = Converters.BandBrush });
             header.Children.Add(bandDot);
 
-            var name = new TextBlock();
-            name.Bind(TextBlock.TextProperty, new Binding("BandText"));
-            name.FontWeight = FontWeight.Medium;
-            name.FontSize = 13;
-            header.Children.Add(name);
+            var bandText = new TextBlock();
+            bandText.Bind(TextBlock.TextProperty, new Binding("BandText"));
+            bandText.FontWeight = FontWeight.Medium;
+            bandText.FontSize = 13;
+            header.Children.Add(bandText);
 
             var detail = new TextBlock();
             detail.Classes.Add("caption");

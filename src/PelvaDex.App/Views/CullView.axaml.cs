@@ -213,16 +213,16 @@ public partial class CullView : UserControl
         Control MakeRoleItem(string role, int slot)
         {
             var label = slot == 0 ? _vm.FirstRole : _vm.SecondRole;
-            var item = new MenuItem { Header = role is not "" ? _vm.RoleLabel(role) : _vm.ActiveRoleLabel };
+            var item = new MenuItem { Header = role is not "" ? _vm.RoleLabel(role) : _vm.NamePersonLabel };
             item.Click += async (_, _) =>
             {
-                var first = role is "" ? _vm.FirstRole : role;
+                var assignedRole = role is "" ? _vm.FirstRole : role;
                 var people = role is "" ? _vm.FirstRolePeople : await _vm.PeopleForRoleAsync(role);
                 var name = await FaceNameDialog.Ask(label, people);
                 Focus(); // the keys go back to the culling area once the dialog has closed
                 if (name is not null)
                 {
-                    _vm.AssignPersonCommand.Execute((face, name, role: first));
+                    _vm.AssignPersonCommand.Execute((face, name, role: assignedRole));
                 }
             };
             return item;
@@ -259,22 +259,22 @@ public partial class CullView : UserControl
         }
 
         Control MakeItem(string text, Key accelerator, System.Windows.Input.ICommand command,
-            string? cssClass = null, CullStatus? highlight = null)
+            string? styleClass = null, CullStatus? highlight = null)
         {
             var mi = new MenuItem { Header = text, Command = command, InputGesture = new KeyGesture(accelerator) };
-            if (cssClass is not null)
+            if (styleClass is not null)
             {
-                mi.Classes.Add(cssClass);
+                mi.Classes.Add(styleClass);
             }
             if (highlight is { } status)
             {
                 // Marks the entry that matches the photo's current status.
-                mi.Classes.Set(StatusClass.Pseudo, item.Status == status);
+                mi.Classes.Set(StatusClass.Current, item.Status == status);
                 mi.PropertyChanged += (_, args) =>
                 {
                     if (args.Property == MenuItem.CommandProperty)
                     {
-                        mi.Classes.Set(StatusClass.Pseudo, item.Status == status);
+                        mi.Classes.Set(StatusClass.Current, item.Status == status);
                     }
                 };
             }

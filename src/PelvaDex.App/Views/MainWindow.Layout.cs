@@ -52,16 +52,16 @@ public partial class MainWindow : Window
 
     private object? Res(string key) => this.FindResource(key);
 
-    private CcIcon MakeIcon(string data, double? size = null, string? foreground = null)
+    private CcIcon MakeIcon(string iconKey, double? size = null, string? brushKey = null)
     {
         var icon = new CcIcon();
-        icon.SetValue(CcIcon.DataProperty, Res(data));
+        icon.SetValue(CcIcon.DataProperty, Res(iconKey));
         if (size is { } s)
         {
             icon.Width = s;
             icon.Height = s;
         }
-        if (foreground is not null) icon.SetValue(CcIcon.ForegroundProperty, Res(foreground));
+        if (brushKey is not null) icon.SetValue(CcIcon.ForegroundProperty, Res(brushKey));
         return icon;
     }
 

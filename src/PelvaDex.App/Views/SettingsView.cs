@@ -412,10 +412,10 @@ public partial class SettingsView : UserControl
 
     private static object? Resource(string key) => Application.Current?.FindResource(key);
 
-    private static TextBlock Text(string text, string cssClass)
+    private static TextBlock Text(string text, string styleClass)
     {
         var block = new TextBlock { Text = text };
-        block.Classes.Add(cssClass);
+        block.Classes.Add(styleClass);
         return block;
     }
 
@@ -476,38 +476,38 @@ public partial class SettingsView : UserControl
         return field;
     }
 
-    private static Button CommandButton(object content, string command)
+    private static Button CommandButton(object content, string commandPath)
     {
         var button = new Button { Content = content };
-        button.Bind(Button.CommandProperty, new Binding(command));
+        button.Bind(Button.CommandProperty, new Binding(commandPath));
         return button;
     }
 
-    private static Button IconButton(string iconKey, string command, string tip)
+    private static Button IconButton(string iconKey, string commandPath, string tip)
     {
         var icon = new Icon { Width = 16, Height = 16 };
         icon.SetValue(Icon.DataProperty, Resource(iconKey));
-        var button = CommandButton(icon, command);
+        var button = CommandButton(icon, commandPath);
         button.Classes.Add("icon");
         ToolTip.SetTip(button, tip);
         return button;
     }
 
-    private static ComboBox ChoiceBox(string items, string selectedIndex)
+    private static ComboBox ChoiceBox(string itemsPath, string selectedIndexPath)
     {
         var box = new ComboBox { MinWidth = 240 };
-        box.Bind(ItemsControl.ItemsSourceProperty, new Binding(items));
-        box.Bind(ComboBox.SelectedIndexProperty, new Binding(selectedIndex));
+        box.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
+        box.Bind(ComboBox.SelectedIndexProperty, new Binding(selectedIndexPath));
         return box;
     }
 
-    private static CheckBox CheckOption(string text, string isChecked)
+    private static CheckBox CheckOption(string text, string isCheckedPath)
     {
         var option = new CheckBox
         {
             Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap },
         };
-        option.Bind(CheckBox.IsCheckedProperty, new Binding(isChecked));
+        option.Bind(CheckBox.IsCheckedProperty, new Binding(isCheckedPath));
         return option;
     }
 }

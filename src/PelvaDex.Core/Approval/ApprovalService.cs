@@ -109,11 +109,11 @@ public sealed class ApprovalService(Project project)
         {
             progress?.Report(100.0 * n / images.Count);
             var image = images[n];
-            bool isRejected = image.RelativePath.StartsWith(rejectsPrefix, StringComparison.Ordinal);
-            if (isRejected == inRejects(image) || !image.RelativePath.StartsWith(imagesPrefix, StringComparison.Ordinal))
+            bool inRejectsFolder = image.RelativePath.StartsWith(rejectsPrefix, StringComparison.Ordinal);
+            if (inRejectsFolder == inRejects(image) || !image.RelativePath.StartsWith(imagesPrefix, StringComparison.Ordinal))
                 continue;
 
-            string target = isRejected
+            string target = inRejectsFolder
                 ? imagesPrefix + image.RelativePath[rejectsPrefix.Length..]
                 : rejectsPrefix + image.RelativePath[imagesPrefix.Length..];
             string from = FullPath(image.RelativePath), to = FullPath(target);
@@ -121,7 +121,7 @@ public sealed class ApprovalService(Project project)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(to)!);
                 File.Move(from, to);
-                if (isRejected) movedOut++; else movedIn++;
+                if (inRejectsFolder) movedOut++; else movedIn++;
             }
             else if (!File.Exists(to))
             {

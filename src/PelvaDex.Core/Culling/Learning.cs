@@ -249,9 +249,9 @@ public static class Learning
     {
         for (var k = 0; k < w.Length; k++)
             w[k] = Math.Max(0, w[k]);
-        var beforeCull = w.Sum();
+        var sum = w.Sum();
         for (var k = 0; k < w.Length; k++)
-            w[k] = beforeCull > 0 ? w[k] / beforeCull : 1.0 / w.Length;
+            w[k] = sum > 0 ? w[k] / sum : 1.0 / w.Length;
     }
 
     private static double[] Floor(double[] w)

@@ -113,13 +113,13 @@ public static class People
     /// project. Returned unnamed; the caller offers it for confirmation: the user types a role,
     /// and nothing is saved without it. A key person may be anyone — the subject or someone
     /// standing beside them.</summary>
-    public static KeyPerson FromFace(string role, float[] face, IReadOnlyDictionary<long, List<FaceResult>> faces)
+    public static KeyPerson FromFace(string role, float[] embedding, IReadOnlyDictionary<long, List<FaceResult>> faces)
     {
-        var sum = (float[])face.Clone();
+        var sum = (float[])embedding.Clone();
         foreach (var other in faces.Values.SelectMany(f => f))
         {
             float[]? e = other.Embedding;
-            if (e != null && FaceRecognizer.Similarity(face, e) >= ClusterMin)
+            if (e != null && FaceRecognizer.Similarity(embedding, e) >= ClusterMin)
                 for (int i = 0; i < sum.Length; i++) sum[i] += e[i];
         }
         FaceRecognizer.Normalise(sum);

@@ -97,15 +97,15 @@ public sealed class PreviewService(Project project)
             db.SetFocus(id, Sharpness.Focus(gray));
         });
 
-        var unprinted = db.GetUnfingerprinted();
-        ForEach(PreviewPhase.Analysing, unprinted, progress, ct, id =>
+        var unfingerprinted = db.GetUnfingerprinted();
+        ForEach(PreviewPhase.Analysing, unfingerprinted, progress, ct, id =>
         {
             using var thumbnail = SKBitmap.Decode(ThumbnailPath(paths, id))
                 ?? throw new InvalidDataException("The thumbnail couldn't be read.");
             db.SetFingerprint(id, Fingerprint.Of(thumbnail));
         });
 
-        var regroup = pending.Count + unmeasured.Count + unprinted.Count > 0
+        var regroup = pending.Count + unmeasured.Count + unfingerprinted.Count > 0
                       || db.GetCullImages().Any(i => i.GroupIndex is null);
         if (regroup)
         {

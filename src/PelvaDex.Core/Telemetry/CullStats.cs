@@ -51,11 +51,11 @@ public static class CullStats
                 }
             }
 
-            CullImage pick = group.FirstOrDefault(i => i.Suggested) ?? ranked[0];
+            CullImage suggestion = group.FirstOrDefault(i => i.Suggested) ?? ranked[0];
             double? gap = ranked.Count > 1 && ranked[0].SuggestScore is double top && ranked[1].SuggestScore is double second
                 ? Math.Round(top - second, 3) : null;
-            string? reason = ReasonCodes(pick.SuggestReason);
-            int people = faceCount(pick.Id);
+            string? reason = ReasonCodes(suggestion.SuggestReason);
+            int people = faceCount(suggestion.Id);
             string bucket = people switch { 0 => "0", 1 => "1", < 5 => "2-4", _ => "5+" };
             details.Add(new GroupStats(group.Count, outcome, reason, gap, bucket,
                 reason?.Contains("key-") == true, pickedRanks, group.Any(i => i.Confirmed)));
