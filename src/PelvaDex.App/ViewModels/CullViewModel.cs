@@ -436,8 +436,7 @@ public partial class CullViewModel : ViewModelBase
     /// <summary>The culling keys, as the view passes them on. True when the key was used.</summary>
     public bool HandleKey(Key key, KeyModifiers modifiers)
     {
-        var command = AppPlatform.HasCommand(modifiers);
-        if (command)
+        if (AppPlatform.HasCommand(modifiers))
         {
             switch (key)
             {

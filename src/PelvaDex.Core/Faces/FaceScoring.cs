@@ -53,7 +53,6 @@ public static class FaceScoring
     /// </summary>
     public static bool IsSharp(IReadOnlyList<FaceResult> faces, double? focus, ProjectThresholds t)
     {
-        var summary = Summarize(faces, t);
-        return summary.Band is { } band ? band == FaceBand.Sharp : focus >= t.SharpGreenMin;
+        return Summarize(faces, t).Band is { } band ? band == FaceBand.Sharp : focus >= t.SharpGreenMin;
     }
 }
