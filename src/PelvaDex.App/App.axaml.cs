@@ -14,7 +14,7 @@ namespace PelvaDex.App
     using PelvaDex.Core.Telemetry;
 
     /// <summary>
-    /// App's XAML view by avalonia.
+    /// The application: its styles and resources (App.axaml), and the main window with its view model.
     /// </summary>
     public class App : Application
     {

@@ -7,7 +7,7 @@ using System.IO;
 /// Where PelvaDex keeps its own always-writable data.
 /// <list type="bullet">
 ///   <item><description><b>macOS</b> → <c>~/Library/Application Support/PelvaDex/</c></description></item>
-///   <item><description><b>Windows</b> → <c>%APPDATA%\ClearCull\</c></description></item>
+///   <item><description><b>Windows</b> → <c>%APPDATA%\PelvaDex\</c></description></item>
 /// </list>
 /// </summary>
 public static class AppPaths

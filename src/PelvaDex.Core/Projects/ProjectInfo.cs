@@ -4,7 +4,7 @@ using System;
 using PelvaDex.Core.Settings;
 
 /// <summary>
-/// A single row of the central projects index: a project's identity plus the shoot/project-type
+/// A project's identity plus the shoot/project-type
 /// details and each project's own threshold values
 /// (PelvaDex.Core.Settings.ProjectThresholds). Immutable so every consumer reads a
 /// point-in-time snapshot.
@@ -17,7 +17,7 @@ public sealed record ProjectInfo
 
     public required string ProjectTypeName { get; init; }
 
-    /// <summary>The DayKey the import registered this project under.</summary>
+    /// <summary>The day of the shoot, as chosen when the project was made.</summary>
     public required DateOnly ShootDate { get; init; }
 
     public required DateTimeOffset CreatedAt { get; init; }
