@@ -164,6 +164,21 @@ public class IngestTests
     }
 
     [Fact]
+    public void A_photo_whose_copy_fails_still_comes_in_from_another_copy_of_it()
+    {
+        using var temp = new MadePhotos.TempProject();
+        var a = temp.Source("100/a.jpg", MadePhotos.Jpeg(64, 48, 1));
+        var b = temp.Source("101/b.jpg", File.ReadAllBytes(a));
+        Directory.CreateDirectory(Path.Combine(temp.Project.Paths.Images, "a.jpg")); // a.jpg's copy can't be written
+
+        var result = Copy(temp, a, b);
+
+        Assert.Equal(a, Assert.Single(result.Errors).Path);
+        Assert.Equal((1, 0), (result.Copied, result.Duplicates));
+        Assert.Equal(["Images/b.jpg"], temp.Project.Database.GetImageRecords().Select(r => r.RelativePath));
+    }
+
+    [Fact]
     public void A_cancel_finishes_the_file_in_hand_and_adds_it()
     {
         using var temp = new MadePhotos.TempProject();

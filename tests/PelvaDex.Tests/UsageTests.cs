@@ -39,8 +39,10 @@ public sealed class UsageTests : IDisposable
         await refused;
         Assert.Equal(2, Usage.Waiting().Count);
 
+        // Two sends at once (start-up and quitting) post each event once between them.
         var accepted = Answer(listener, HttpStatusCode.OK);
-        Assert.Equal(2, await Usage.SendAsync(http, endpoint));
+        _ = Answer(listener, HttpStatusCode.OK);
+        Assert.Equal(2, (await Task.WhenAll(Usage.SendAsync(http, endpoint), Usage.SendAsync(http, endpoint))).Sum());
         var body = await accepted;
         Assert.Contains("\"type\":\"import\"", body);
         Assert.Contains("\"installKey\"", body);

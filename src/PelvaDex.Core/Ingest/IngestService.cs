@@ -95,16 +95,17 @@ public sealed class IngestService(Project project)
                     break;
                 }
                 progress.Report(new(IngestPhase.Copying, done, photos.Count, bytesDone, bytesTotal, photo.FullName));
+                string? hash = null, target = null;
                 try
                 {
-                    var hash = Hash(photo.FullName);
+                    hash = Hash(photo.FullName);
                     if (!seen.Add(hash) || project.Database.HasHash(hash))
                     {
                         duplicates++;
                     }
                     else
                     {
-                        var target = FreeName(photo.Name);
+                        target = FreeName(photo.Name);
                         File.Copy(photo.FullName, target);
                         File.SetLastWriteTimeUtc(target, photo.LastWriteTimeUtc);
                         progress.Report(new(IngestPhase.Verifying, done, photos.Count, bytesDone, bytesTotal, photo.FullName));
@@ -123,6 +124,9 @@ public sealed class IngestService(Project project)
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
+                    // A failed copy leaves no part behind and the photo free to come in from another copy of it.
+                    if (hash is not null) seen.Remove(hash);
+                    if (target is not null && File.Exists(target)) File.Delete(target);
                     errors.Add(new(photo.FullName, ex.Message));
                 }
                 done++;

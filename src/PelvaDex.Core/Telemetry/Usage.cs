@@ -43,6 +43,9 @@ public static class Usage
 
     private static string? _folder;
 
+    /// <summary>One send at a time, so two callers never post the same events.</summary>
+    private static readonly SemaphoreSlim Sending = new(1, 1);
+
     public static string Folder => _folder ??= AppPaths.Data("usage");
 
     public static void UseFolder(string folder) => _folder = folder;
@@ -280,6 +283,7 @@ public static class Usage
     {
         if (!Enabled || Describe is null) return 0;
         var sent = 0;
+        await Sending.WaitAsync(cancel);
         try
         {
             var install = Describe();
@@ -309,6 +313,10 @@ public static class Usage
         catch (Exception error) when (error is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException)
         {
             AppLog.Info($"Usage statistics not sent ({error.GetType().Name}); they'll go next time.");
+        }
+        finally
+        {
+            Sending.Release();
         }
         return sent;
     }
