@@ -8,13 +8,14 @@ using Avalonia.VisualTree;
 using PelvaDex.App.Services;
 using PelvaDex.App.ViewModels;
 using PelvaDex.App.Views;
+using PelvaDex.Core.Faces;
 using PelvaDex.Core.Licensing;
 using PelvaDex.Core.Projects;
 using PelvaDex.Core.Settings;
 
 namespace PelvaDex.Tests;
 
-/// <summary>Culling: the colours the keys give a group, undo and redo, filters, the auto cull again and where the project reopens.</summary>
+/// <summary>Culling: the colours the keys give a group, undo and redo, filters, the auto cull again, key people and where the project reopens.</summary>
 public sealed class CullTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("pelvadex-cull-").FullName;
@@ -194,9 +195,41 @@ public sealed class CullTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task KeyPeopleKeepTheirRolesAndThePickerFindsEachPersonOnce()
+    {
+        static FaceResult Face(float x, float y) => new() { X = 0.2, Y = 0.2, Width = 0.2, Height = 0.2, SizeOnPreview = 120, Embedding = [x, y, 0] };
+        var (cull, _, _) = await OpenAsync(setUp: (db, id) =>
+        {
+            foreach (var photo in id.Values) db.SetFaces(photo, [Face(1, 0), Face(0, 1)]);
+        });
+
+        // Opening the picker again while it still looks finds each person once.
+        cull.ShowPeople = true;
+        cull.ShowPeople = false;
+        cull.ShowPeople = true;
+        for (var i = 0; i < 250 && cull.PeopleChoices.Count < 2; i++) await Task.Delay(20);
+        await Task.Delay(200);
+        Assert.Equal(2, cull.PeopleChoices.Count);
+        var anna = cull.PeopleChoices.Single(c => c.Candidate.Embedding[0] > 0.5);
+        var ben = cull.PeopleChoices.Single(c => c.Candidate.Embedding[1] > 0.5);
+
+        // The second role named first stays the second; the next person chosen takes the first.
+        cull.AssignPersonCommand.Execute((cull.Faces.Single(f => f.Face.Embedding![1] > 0.5), "Ben", cull.SecondRole));
+        Assert.Equal((null, cull.SecondRole), (anna.Role, ben.Role));
+        cull.TogglePersonCommand.Execute(anna);
+        Assert.Equal((cull.FirstRole, cull.SecondRole), (anna.Role, ben.Role));
+
+        // Taking the first off leaves the second in its own role.
+        cull.TogglePersonCommand.Execute(anna);
+        Assert.Equal((null, cull.SecondRole), (anna.Role, ben.Role));
+        Assert.Equal(1, cull.Faces.Single(f => f.HasRole).RoleRank);
+    }
+
+    [AvaloniaFact]
     public async Task KeysMoveOpenAndGoBackAndTheLargeViewMovesOnAfterAMark()
     {
-        var (cull, db, id) = await OpenAsync(advanceAfterMark: true);
+        var (cull, db, id) = await OpenAsync(advanceAfterMark: true, setUp: (_, _) =>
+            File.WriteAllBytes(Path.Combine(_dir, "Shoot", "Images", "d.jpg"), MadePhotos.Jpeg(320, 240, 4)));
         Assert.Equal(id["a"], cull.Current!.Id);
 
         cull.HandleKey(Key.Right, KeyModifiers.None);
@@ -239,6 +272,14 @@ public sealed class CullTests : IDisposable
         Dispatcher.UIThread.RunJobs();
         window.KeyPress(Key.Left, RawInputModifiers.None);
         Assert.Equal((true, id["d"]), (cull.IsLoupe, cull.Current!.Id));
+        // A right-click on the zoomed photo opens its menu and leaves the zoom as it is.
+        await cull.ZoomToAsync(0.5, 0.5);
+        Dispatcher.UIThread.RunJobs();
+        var zoom = window.GetVisualDescendants().OfType<ScrollViewer>().Single(s => s.Name == "ZoomScroll");
+        var inside = zoom.TranslatePoint(new Point(20, 20), window)!.Value;
+        window.MouseDown(inside, MouseButton.Right);
+        window.MouseUp(inside, MouseButton.Right);
+        Assert.True(cull.IsZoomed);
         window.KeyPress(Key.Escape, RawInputModifiers.None);
         cull.IsGroupingOpen = true;
         Dispatcher.UIThread.RunJobs();

@@ -13,7 +13,7 @@ using PelvaDex.Core.Settings;
 
 namespace PelvaDex.Tests;
 
-/// <summary>The shell: every page opens in the real main window, settings save and load, and New project stays locked without a licence.</summary>
+/// <summary>The shell: every page opens in the real main window, settings save and load, New project stays locked without a licence, and the project page tells a failure from a clean result.</summary>
 [Collection("Global state")]
 public sealed class ShellTests : IDisposable
 {
@@ -153,6 +153,22 @@ public sealed class ShellTests : IDisposable
 
         page.ActivateCommand.Execute(null);
         Assert.IsType<LicenseViewModel>(main.CurrentPage);
+    }
+
+    [AvaloniaFact]
+    public async Task AnImagesFolderThatCannotBeReadIsShownAsAProblemNotAsDone()
+    {
+        var main = Main(new AppSettings { ShareUsage = false });
+        var project = new ProjectService().Create(Path.Combine(_dir, "Shoot"), "Shoot", ProjectType.Defaults[0], new DateOnly(2026, 12, 5));
+        Directory.Delete(project.Paths.Images);
+        File.WriteAllText(project.Paths.Images, ""); // a file where the Images folder should be
+        main.ShowProject(project);
+        var page = main.OpenProjectPage!;
+
+        await page.ImagesReadyCommand.ExecuteAsync(null);
+
+        Assert.Equal((false, true), (page.HasCleanResult, page.HasProblems));
+        main.CloseProject();
     }
 
     /// <summary>Collects Avalonia's binding and property warnings and errors.</summary>

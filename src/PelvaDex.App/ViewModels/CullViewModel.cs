@@ -49,6 +49,10 @@ public partial class CullViewModel : ViewModelBase
     private double _gridWidth = 800;
     private double _compareWidth = 800, _compareHeight = 600;
     private bool _detached;
+    private bool _findingPeople;
+
+    /// <summary>An empty place among the key people: a role nobody holds, so the other role keeps its place.</summary>
+    private static readonly KeyPerson NoOne = new("", []);
 
     private sealed record Change(CullItemViewModel Item, CullStatus OldStatus, bool OldConfirmed, CullStatus NewStatus, bool NewConfirmed);
     private sealed record UndoStep(IReadOnlyList<Change> Changes, CullItemViewModel? Where);
@@ -591,7 +595,7 @@ public partial class CullViewModel : ViewModelBase
 
     public Task<IReadOnlyList<string>> PeopleForRoleAsync(string role) => Task.FromResult(NamesIn(role == SecondRole ? 1 : 0));
 
-    private IReadOnlyList<string> NamesIn(int slot) => slot < _people.Count ? [_people[slot].Role] : [];
+    private IReadOnlyList<string> NamesIn(int slot) => slot < _people.Count && _people[slot].Embedding.Length > 0 ? [_people[slot].Role] : [];
 
     /// <summary>Names a face as the role's key person, who is then marked on every photo they're in.</summary>
     [RelayCommand]
@@ -613,14 +617,15 @@ public partial class CullViewModel : ViewModelBase
         var people = _people.ToList();
         if (person is not null)
         {
-            // The same person named again takes the new name and place.
-            people.RemoveAll(p => FaceRecognizer.Similarity(p.Embedding, person.Embedding) >= People.KeyMatchMin);
+            // The same person named again takes the new name and place; the place they leave stays empty.
+            people = [.. people.Select(p => FaceRecognizer.Similarity(p.Embedding, person.Embedding) >= People.KeyMatchMin ? NoOne : p)];
+            while (people.Count < slot) people.Add(NoOne);
             if (slot < people.Count) people[slot] = person;
             else people.Add(person);
         }
         else if (slot < people.Count)
         {
-            people.RemoveAt(slot);
+            people[slot] = NoOne;
         }
         People.Save(_project.Database, people);
         _people = people;
@@ -636,8 +641,10 @@ public partial class CullViewModel : ViewModelBase
 
     async partial void OnShowPeopleChanged(bool value)
     {
-        if (!value || PeopleChoices.Count > 0) return;
+        if (!value || PeopleChoices.Count > 0 || _findingPeople) return;
+        _findingPeople = true;
         var candidates = await Task.Run(() => People.FindMain(_faces));
+        _findingPeople = false;
         foreach (var candidate in candidates)
         {
             var choice = new PersonChoice(candidate) { Role = RoleOf(candidate) };
@@ -671,7 +678,7 @@ public partial class CullViewModel : ViewModelBase
             if (index >= 0) SetKeyPerson(index, null);
             return;
         }
-        var slot = Math.Min(_people.Count, 1);
+        var slot = _people.Count > 0 && _people[0].Embedding.Length > 0 ? 1 : 0;
         var role = slot == 0 ? FirstRole : SecondRole;
         SetKeyPerson(slot, People.FromFace(role, choice.Candidate.Embedding, _faces));
     }

@@ -284,7 +284,8 @@ public partial class ProjectViewModel : ViewModelBase
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            ResultSummary = "Couldn't read the Images folder: " + ex.Message;
+            ResultSummary = "Couldn't read the Images folder.";
+            Problems.Add(ex.Message);
         }
         finally
         {
@@ -311,7 +312,8 @@ public partial class ProjectViewModel : ViewModelBase
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // The card was pulled, the disk filled up, or a file is locked: report it and keep the app.
-            ResultSummary = "Copy failed: " + ex.Message;
+            ResultSummary = "Copy failed.";
+            Problems.Add(ex.Message);
         }
         finally
         {

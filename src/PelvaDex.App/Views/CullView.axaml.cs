@@ -156,6 +156,11 @@ public partial class CullView : UserControl
 
     private void OnZoomPressed(object? sender, PointerPressedEventArgs e)
     {
+        // Only the left button pans and toggles; a right-click opens the photo's menu.
+        if (!e.GetCurrentPoint(ZoomScroll).Properties.IsLeftButtonPressed)
+        {
+            return;
+        }
         _dragStart = e.GetPosition(ZoomScroll);
         _dragOffset = ZoomScroll.Offset;
         _dragged = false;
